@@ -98,7 +98,7 @@ public sealed partial class MainForm : Form
             var recommendedArchitecture = OpkgService.DetectArchitecture(_state.Architecture, _state.Model);
             // This status line repeats the text UpdateOpkgAwgUi builds, and UpdateOpkgAwgUi may
             // replace it right after.
-            _opkgStatus.Text = $"Роутер: архитектура {(recommendedArchitecture == EntwareArchitecture.Arm64 ? "AArch64" : recommendedArchitecture == EntwareArchitecture.MipselSf ? "MIPS little-endian (mipsel)" : recommendedArchitecture == EntwareArchitecture.MipsSf ? "MIPS big-endian" : Fallback(_state.Architecture))}; QuatanoOS {Fallback(_state.QuatanoOsVersion)}. Источник архива: {DescribeOpkgSourceForUi()}.";
+            _opkgStatus.Text = $"Роутер: архитектура {(recommendedArchitecture == EntwareArchitecture.Aarch64 ? "AArch64" : recommendedArchitecture == EntwareArchitecture.Mipsel ? "MIPS little-endian (mipsel)" : recommendedArchitecture == EntwareArchitecture.Mips ? "MIPS big-endian" : Fallback(_state.Architecture))}; QuatanoOS {Fallback(_state.QuatanoOsVersion)}. Источник архива: {DescribeOpkgSourceForUi()}.";
             UpdateOpkgAwgUi();
             UpdateRootPasswordUi();
             UpdateDistributionUi();
@@ -159,7 +159,7 @@ public sealed partial class MainForm : Form
         _internetMode.SelectedIndex = Math.Clamp((int)connection.Mode, 0, 2);
         _internetDescription.Text = connection.Description;
         _dhcpHostname.Text = connection.DhcpHostname;
-        _internetIpv6.SelectedIndex = connection.Ipv6Mode == InternetIpv6Mode.Native ? 1 : 0;
+        _internetIpv6.SelectedIndex = connection.Ipv6Mode == InternetIpv6Mode.Automatic ? 1 : 0;
         _internetMacMode.SelectedIndex = !string.IsNullOrWhiteSpace(connection.MacAddress) ? 1 : 0;
         _internetMac.Text = connection.MacAddress;
         // An MTU outside 576–1500, including zero for unknown, leaves the control's current value.
@@ -232,14 +232,14 @@ public sealed partial class MainForm : Form
         }
         var url = architecture switch
         {
-            EntwareArchitecture.Arm64 => "https://bin.entware.net/aarch64-k3.10/installer/aarch64-installer.tar.gz",
-            EntwareArchitecture.MipselSf => "https://bin.entware.net/mipselsf-k3.4/installer/mipsel-installer.tar.gz",
-            EntwareArchitecture.MipsSf => "https://bin.entware.net/mipssf-k3.4/installer/mips-installer.tar.gz",
+            EntwareArchitecture.Aarch64 => "https://bin.entware.net/aarch64-k3.10/installer/aarch64-installer.tar.gz",
+            EntwareArchitecture.Mipsel => "https://bin.entware.net/mipselsf-k3.4/installer/mipsel-installer.tar.gz",
+            EntwareArchitecture.Mips => "https://bin.entware.net/mipssf-k3.4/installer/mips-installer.tar.gz",
             EntwareArchitecture.Auto => OpkgService.DetectArchitecture(_state.Architecture, _state.Model) switch
             {
-                EntwareArchitecture.Arm64 => "https://bin.entware.net/aarch64-k3.10/installer/aarch64-installer.tar.gz",
-                EntwareArchitecture.MipselSf => "https://bin.entware.net/mipselsf-k3.4/installer/mipsel-installer.tar.gz",
-                EntwareArchitecture.MipsSf => "https://bin.entware.net/mipssf-k3.4/installer/mips-installer.tar.gz",
+                EntwareArchitecture.Aarch64 => "https://bin.entware.net/aarch64-k3.10/installer/aarch64-installer.tar.gz",
+                EntwareArchitecture.Mipsel => "https://bin.entware.net/mipselsf-k3.4/installer/mipsel-installer.tar.gz",
+                EntwareArchitecture.Mips => "https://bin.entware.net/mipssf-k3.4/installer/mips-installer.tar.gz",
                 _ => string.Empty
             },
             _ => _opkgInstallerUrl.Text
@@ -299,11 +299,11 @@ public sealed partial class MainForm : Form
         }
 
         var recommendedArchitecture = OpkgService.DetectArchitecture(_state.Architecture, _state.Model);
-        var architectureName = recommendedArchitecture == EntwareArchitecture.Arm64
+        var architectureName = recommendedArchitecture == EntwareArchitecture.Aarch64
             ? "AArch64"
-            : recommendedArchitecture == EntwareArchitecture.MipselSf
+            : recommendedArchitecture == EntwareArchitecture.Mipsel
                 ? "MIPS little-endian (mipsel)"
-                : recommendedArchitecture == EntwareArchitecture.MipsSf
+                : recommendedArchitecture == EntwareArchitecture.Mips
                     ? "MIPS big-endian"
                     : Fallback(_state.Architecture);
         _opkgStatus.Text = $"Роутер: архитектура {architectureName}; QuatanoOS {Fallback(_state.QuatanoOsVersion)}. Источник архива: {DescribeOpkgSourceForUi()}.";

@@ -60,7 +60,7 @@ public sealed class AdminPasswordService
         RouterInfo state;
         // Only the SSH/Telnet ports are needed from this read; an empty RouterInfo makes the CLI
         // step fall back to 22 and 23.
-        try { state = await new RouterDiscoveryService(_rci).ReadAsync(includeSecrets: false, cancellationToken); }
+        try { state = await new RouterDiscoveryService(_rci).ReadAsync(requireDetails: false, cancellationToken); }
         catch (Exception ex)
         {
             _log.Write("Пароль администратора", "Не удалось предварительно прочитать состояние роутера", ex.Message + ". Использую стандартные порты SSH/Telnet.");
@@ -89,12 +89,12 @@ public sealed class AdminPasswordService
         {
             var accepted = false;
             var result = await _commands.TryExecuteAsync("Пароль администратора / " + variant.Item1, variant.Item2, 0, cancellationToken);
-            if (result.Ok)
+            if (result.Success)
             {
                 accepted = true;
                 _log.Write("Пароль администратора", variant.Item1 + " принят", "Проверка результата будет выполнена новой сессией.");
             }
-            else if (RciErrorClassifier.IsEulaNotAccepted(result.Message))
+            else if (RciErrorClassifier.IsEulaNotAccepted(result.Raw))
             {
                 try
                 {
@@ -103,7 +103,7 @@ public sealed class AdminPasswordService
                 }
                 catch (Exception ex) { errors.Add(variant.Item1 + " после EULA: " + ex.Message); }
             }
-            else errors.Add(variant.Item1 + ": " + result.Message);
+            else errors.Add(variant.Item1 + ": " + result.Raw);
 
             // A command reported as accepted still counts only if verification succeeds; otherwise
             // the next variant is tried.
@@ -125,9 +125,9 @@ public sealed class AdminPasswordService
                 new Dictionary<string, object?>{["parse"] = "exit"}
             ];
             var result = await _rci.ExecuteStructuredAsync(entries, cancellationToken);
-            _log.Write("Пароль администратора / " + variant.Item1, "user " + options.Username + " → password *** → exit", result.Message);
+            _log.Write("Пароль администратора / " + variant.Item1, "user " + options.Username + " → password *** → exit", result.Raw);
             // A refused batch skips verification, since nothing was changed.
-            if (!result.Ok) { errors.Add(variant.Item1 + ": " + result.Message); continue; }
+            if (!result.Success) { errors.Add(variant.Item1 + ": " + result.Raw); continue; }
             if (await TryVerifyAndAdoptAsync(variant.Item1, options, errors, cancellationToken)) return true;
         }
         return false;
@@ -229,10 +229,10 @@ public sealed class AdminPasswordService
             if (!_rci.AuthenticationChallengeRequired)
                 throw new InvalidOperationException("Основная Web/RCI-сессия после пересоздания не получила challenge.");
             var save = await _rci.ExecuteCommandAsync("system configuration save", cancellationToken: cancellationToken);
-            _log.Write("Сохранение нового пароля", "system configuration save", save.Message);
+            _log.Write("Сохранение нового пароля", "system configuration save", save.Raw);
             // A failed save does not undo success, because the password was already proven by a
             // fresh login.
-            if (!save.Ok) _log.Write("Сохранение нового пароля", "Команда save не подтверждена", "Новый пароль фактически проверен новой сессией; конфигурация будет повторно сохранена общим этапом.");
+            if (!save.Success) _log.Write("Сохранение нового пароля", "Команда save не подтверждена", "Новый пароль фактически проверен новой сессией; конфигурация будет повторно сохранена общим этапом.");
             _log.Write("Пароль администратора", "Смена пароля подтверждена", "Метод: " + method + ". Новая сессия запросила challenge, новый пароль прошёл авторизацию, пустой пароль отклонён" + (hashConfirmed ? ", running-config содержит запись пароля." : ". OEM running-config не показал запись пароля, но фактическая авторизация подтверждена."));
             return true;
         }
@@ -259,7 +259,7 @@ public sealed class AdminPasswordService
 
         // Secrets are included here because the password line is only examined in full
         // running-config.
-        var freshState = await new RouterDiscoveryService(fresh).ReadAsync(includeSecrets: true, cancellationToken);
+        var freshState = await new RouterDiscoveryService(fresh).ReadAsync(requireDetails: true, cancellationToken);
         var hashConfirmed = HasPasswordHash(freshState.RunningConfig, options.Username);
         if (!hashConfirmed)
             _log.Write("Проверка running-config", "Запись пароля не найдена", "OEM-прошивка не показала password-строку пользователя " + options.Username + ". Это не отменяет фактическую проверку challenge-response и отклонение пустого пароля.");

@@ -86,7 +86,7 @@ public sealed class Awg2VpsProvisioningService
     {
         if (!string.Equals(o.VpsVpnSubnet, "auto", StringComparison.OrdinalIgnoreCase)) return (Ipv4Network.Network(o.VpsVpnSubnet, o.VpsVpnMask), o.VpsVpnMask);
         if (!ParseInterfaceFields(serverConfig).TryGetValue("Address", out var address)) throw new InvalidOperationException("AWG 2.0: в server config не найден Address; укажите подсеть вручную.");
-        var candidate = address.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault(x => Regex.IsMatch(x, @"^\d+\.\d+\.\d+\.\d+/\d{1,2}$")) ?? throw new InvalidOperationException("AWG 2.0: Address не содержит IPv4/prefix; укажите подсеть вручную.");
+        var candidate = address.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).FirstOrDefault(x => Regex.IsMatch(x, @"^\d+\.\d+\.\d+\.\d+/\d{1,2}$")) ?? throw new InvalidOperationException("AWG 2.0: Address не содержит IPv4/prefix; укажите подсеть вручную.");
         var parts = candidate.Split('/');
         if (!int.TryParse(parts[1], out var prefix) || prefix is < 1 or > 30) throw new InvalidOperationException("AWG 2.0: некорректный IPv4 prefix в Address.");
         var mask = Ipv4Network.MaskFromPrefix(prefix); return (Ipv4Network.Network(parts[0], mask), mask);

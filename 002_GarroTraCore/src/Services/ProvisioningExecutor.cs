@@ -188,7 +188,7 @@ public sealed class ProvisioningExecutor
 
                             // Only for DHCP: gives the resolver time to take the provider DNS
                             // servers from the new lease before later downloads.
-                            if (providerDnsIgnoreDeferred && plan.Options.Internet.Mode == WanMode.Dhcp)
+                            if (providerDnsIgnoreDeferred && plan.Options.Internet.Mode == InternetConnectionMode.Dhcp)
                             {
                                 Progress?.Invoke("DNS: DHCP lease получен; даю резолверу 2 секунды принять DNS провайдера…");
                                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
@@ -643,7 +643,7 @@ public sealed class ProvisioningExecutor
                             continue;
                     }
 
-                    step.Status = completedWithWarning ? PlanStepStatus.Warning : PlanStepStatus.Succeeded;
+                    step.Status = completedWithWarning ? PlanStepStatus.Warning : PlanStepStatus.Success;
                     _log.Write(step.Title, completedWithWarning ? "Этап завершён с предупреждением" : "Этап завершён успешно", step.Result, stopwatch.Elapsed);
                 }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -743,7 +743,7 @@ public sealed class ProvisioningExecutor
             var report = result.Steps.FirstOrDefault(x => x.Id == "report");
             if (report is not null)
             {
-                report.Status = result.Cancelled || result.Errors.Count > 0 ? PlanStepStatus.Warning : PlanStepStatus.Succeeded;
+                report.Status = result.Cancelled || result.Errors.Count > 0 ? PlanStepStatus.Warning : PlanStepStatus.Success;
                 report.Result = $"TXT: {reportPaths.TextPath}; JSON: {reportPaths.JsonPath}";
             }
             var duration = result.FinishedUtc - result.StartedUtc;
@@ -803,9 +803,9 @@ public sealed class ProvisioningExecutor
             progress?.Invoke("DNS: для установки ПО временно добавлены " + string.Join(", ", added) + ".");
             // A diagnostic only. Failure is logged and does not undo the added servers.
             var verify = await _commands.TryExecuteAsync("DNS / проверка временных серверов", "show ip name-server", 0, cancellationToken);
-            if (!verify.Ok)
+            if (!verify.Success)
             {
-                _log.Write("DNS / проверка временных серверов", "show ip name-server не выполнен", _log.Sanitize(verify.Output));
+                _log.Write("DNS / проверка временных серверов", "show ip name-server не выполнен", _log.Sanitize(verify.Raw));
             }
 
             // Gives the resolver a moment to use the new servers before the install is retried.

@@ -230,7 +230,7 @@ public sealed class ProvisioningPlanService
             {
                 plan.Warnings.Add("Telnet из интернета передаёт данные без шифрования и крайне опасен.");
             }
-            if (options.RemoteManagement.SshFromInternet || options.RemoteManagement.WebAccess != WebAccessMode.LanOnly)
+            if (options.RemoteManagement.SshFromInternet || options.RemoteManagement.WebAccess != RemoteWebAccessMode.Disabled)
             {
                 plan.Warnings.Add("Открытие SSH или веб-конфигуратора в интернет увеличивает поверхность атаки.");
             }

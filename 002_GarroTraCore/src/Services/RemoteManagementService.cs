@@ -1,7 +1,5 @@
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
-using GarroTra.Core.Rci;
-using GarroTra.Core.Ssh;
 
 namespace GarroTra.Core.Services;
 
