@@ -21,6 +21,8 @@ public sealed class RouterStandInOptions
     public string AdminUser { get; set; } = "admin";
     public string AdminPassword { get; set; } = "";
     public bool RequireLegalAcceptance { get; set; }
+    /// <summary>Command lines (by their start) that Web/RCI refuses while the CLI still runs them.</summary>
+    public string[] RciRefuses { get; set; } = [];
     public string Model { get; set; } = "KN-1010";
     public string Release { get; set; } = "4.2.3";
     public string Architecture { get; set; } = "aarch64";
@@ -31,7 +33,7 @@ public sealed class RouterStandInOptions
 internal sealed class CliError(string code, string message) : Exception(message) { public string Code = code; }
 
 /// <summary>Outcome of one command line; Data holds show output.</summary>
-internal sealed record Reply(bool Ok, string Code, string Message, JsonNode? Data = null, bool Close = false);
+internal sealed record Reply(bool Ok, string Code, string Message, JsonNode? Data = null, bool Close = false, bool Shell = false);
 
 /// <summary>Command context (interface, user, access-list …): per RCI batch and per CLI session.</summary>
 internal sealed class Ctx
@@ -159,7 +161,9 @@ public sealed partial class RouterStandIn : IDisposable
                 return Ok("Core::ConfigurationSaver: saving configuration...");
         }
         RequireLegal();
+        if (w is ["exec", "sh"]) return new Reply(true, "0", "", Shell: true);
         if (w[0] == "exec") throw new CliError(NoSuchCode, "exec " + string.Join(' ', w.Skip(1)) + ": not available");
+        if (w is ["opkg", "disk", _] or ["opkg", "disk", _, _]) OpkgDisk(w[2], w.Count > 3 ? w[3] : null);
         if (ctx.Path.Count > 0 && w[0] is not ("interface" or "access-list" or "user" or "dns-proxy" or "crypto" or "service" or "ntp" or "system" or "opkg"))
             return Apply([.. ctx.Path], w, ctx);
         ctx.Path.Clear();
@@ -187,7 +191,11 @@ public sealed partial class RouterStandIn : IDisposable
             {
                 if (no) return Ok();
                 Cfg.Insert(list, node = new Node(string.Join(' ', header), true));
+                // A new WireGuard interface gets its own key pair; `show interface` gives the public key.
+                if (header is ["interface", var wg] && wg.StartsWith("Wireguard"))
+                    node.Children!.Add(new Node("wireguard private-key " + Convert.ToBase64String(RandomNumberGenerator.GetBytes(32))));
             }
+            if (rest is [var note] && note.StartsWith('!')) { node.Text = string.Join(' ', header) + " " + note; return Ok(); }
             chain = [.. chain, node];
             if (rest.Count == 0) { if (ctx != null) ctx.Path = chain; return Ok(); }
             return Apply(chain, no ? ["no", .. rest] : rest, ctx);
@@ -207,6 +215,13 @@ public sealed partial class RouterStandIn : IDisposable
                 list.RemoveAll(c => c.Text is "up" or "down");
                 Cfg.Insert(list, new Node(up ? "up" : "down"));
                 return Ok(up ? "Interface enabled." : "Interface disabled.");
+            }
+            // Ignoring the provider's DNS shows as a `no ip name-servers` line.
+            if (a.Count == 2 && Cfg.StartsWith(a, ["ip", "name-servers"]))
+            {
+                list.RemoveAll(c => c.Text is "ip name-servers" or "no ip name-servers");
+                if (no) Cfg.Insert(list, new Node("no ip name-servers"));
+                return Ok("Settings applied.");
             }
             if (!no && block.Words[1] == _lanIf && Cfg.StartsWith(a, ["ip", "address"]) && (a.Count < 4 || !IsLoopback(a[2])))
                 throw new CliError("7405601", "the stand-in's LAN address must stay in 127.0.0.0/8");
@@ -317,7 +332,9 @@ public sealed partial class RouterStandIn : IDisposable
             var id = b.Words[1];
             var type = Regex.Match(id, @"^(.*?)\d*$").Groups[1].Value;
             var up = Line(b, "down") == null;
-            var state = up && (!Tunnels.Contains(type) || b.Children!.Any(c => c.Text == "connect"));
+            // A PPPoE session needs its port up (`connect via PORT`).
+            var via = Line(b, "connect", "via") is { Count: 3 } v ? Block(_config, ["interface", v[2]]) : null;
+            var state = up && (!Tunnels.Contains(type) || b.Children!.Any(c => c.Text == "connect")) && (via == null || Line(via, "down") == null);
             var (addr, mask) = IfAddress(b) ?? (Line(b, "ip", "address") is [_, _, "dhcp", ..] && up ? ("100.64.0.10", "255.255.255.0")
                 : Tunnels.Contains(type) && state ? ("100.64.1.2", "255.255.255.255") : ("", ""));
             var global = Line(b, "ip", "global") != null;
@@ -329,6 +346,9 @@ public sealed partial class RouterStandIn : IDisposable
                 ["interface-name"] = id, ["link"] = up ? "up" : "down", ["connected"] = state ? "yes" : "no", ["state"] = state ? "up" : "down",
                 ["address"] = addr, ["mask"] = mask, ["mtu"] = mtu, ["role"] = roles, ["global"] = global,
             };
+            // Stand-in key derivation (not X25519): the public key is the SHA-256 of the private one.
+            if (Line(b, "wireguard", "private-key") is [_, _, var key])
+                result[id]!["wireguard"] = new JsonObject { ["public-key"] = Convert.ToBase64String(SHA256.HashData(Convert.FromBase64String(key))) };
         }
         return result;
     }

@@ -123,7 +123,7 @@ public sealed partial class RouterStandIn
         return r;
     }
 
-    public void Dispose() { _http?.Dispose(); _telnet?.Dispose(); _ssh?.Dispose(); }
+    public void Dispose() { _http?.Dispose(); _telnet?.Dispose(); _ssh?.Dispose(); StopLinux(); }
 
     /// <summary>Called after each reply is sent: moves listeners to the address and ports the config now names.</summary>
     internal void ApplyPendingMoves()
@@ -239,7 +239,8 @@ public sealed partial class RouterStandIn
             {
                 if (key != "parse") { result[key] = new JsonObject { ["status"] = Status(Structured(key, value)) }; continue; }
                 var line = value?.ToString() ?? "";
-                var r = Execute(ctx, line);
+                var r = _o.RciRefuses.Any(p => line.TrimStart().StartsWith(p, StringComparison.Ordinal))
+                    ? new Reply(false, NoSuchCode, "command is not available over Web/RCI") : Execute(ctx, line);
                 var p = new JsonObject { ["prompt"] = ctx.Prompt, ["status"] = Status(r) };
                 if (r.Data is JsonObject d) foreach (var (k, v) in d) p[k] = v?.DeepClone();
                 else if (r.Data != null) p[Cfg.Split(line)[^1]] = r.Data.DeepClone();
@@ -276,6 +277,7 @@ public sealed partial class RouterStandIn
         {
             var rep = Execute(ctx, line);
             if (rep.Close) return;
+            if (rep.Shell) { await LinuxShell(s, r); await W(ctx.Prompt + "> "); continue; }
             var text = CliText(rep);
             await W((text.Length > 0 ? text.Replace("\n", "\r\n") + "\r\n" : "") + ctx.Prompt + "> ");
             ApplyPendingMoves();

@@ -14,6 +14,10 @@ internal static class Harness
 {
     private static int _next = Random.Shared.Next(1, 200);
 
+    // The stand-ins answer from this process's thread pool; on two cores a cold pool answers a
+    // shell read later than the quiet period the shell clients wait for.
+    static Harness() => ThreadPool.SetMinThreads(16, 16);
+
     public static string NewAddress() => $"127.{Random.Shared.Next(10, 250)}.{Interlocked.Increment(ref _next) % 250 + 1}.1";
 
     public static int FreePort(string address)

@@ -161,6 +161,7 @@ public sealed class OpkgOptions
     public EntwareArchitecture Architecture { get; set; }
     public string CustomInstallerUrl { get; set; } = string.Empty;
     public bool UpdatePackageIndex { get; set; }
+    public int WaitMinutes { get; set; } = 15;
 }
 
 public sealed class RootPasswordOptions
@@ -192,6 +193,22 @@ public sealed class DistributionOptions
     public bool RequiresAwgManager { get; set; }
     public bool UseNewRootPassword { get; set; }
     public string SshPassword { get; set; } = string.Empty;
+    public string SshUser { get; set; } = "root";
+    public int SshPort { get; set; } = 222;
+    /// <summary>Files per router architecture; the universal one serves any architecture without its own.</summary>
+    public string Aarch64File { get; set; } = string.Empty;
+    public string Armv7File { get; set; } = string.Empty;
+    public string MipselFile { get; set; } = string.Empty;
+    public string MipsFile { get; set; } = string.Empty;
+    public string UniversalFile { get; set; } = string.Empty;
+    /// <summary>Relative to RemoteDirectory; empty (or "{extractedDir}") means {archiveBase}.</summary>
+    public string ExtractedDirectory { get; set; } = string.Empty;
+    public string InstallerPath { get; set; } = "install.sh";
+    /// <summary>Shell lines run as root after the upload (and after the installer in archive mode).</summary>
+    public string Commands { get; set; } = string.Empty;
+    public bool SkipSamePackage { get; set; } = true;
+    public bool RemoveUploadedFile { get; set; } = true;
+    public int TimeoutMinutes { get; set; } = 20;
 }
 
 public sealed class RouteImportOptions

@@ -900,7 +900,7 @@ public sealed class ProvisioningExecutor
     /// Returns an empty string when the step may run. Only steps that actually failed count, so a
     /// step that was skipped because of a dependency never makes other steps skip.
     /// </summary>
-    private static string GetDependencySkipReason(PlanStep step, IReadOnlySet<string> failedStepIds, ProvisioningPlan plan, RouterInfo state)
+    private static string GetDependencySkipReason(PlanStep step, ISet<string> failedStepIds, ProvisioningPlan plan, RouterInfo state)
     {
         if (step.Id == "root-password" && failedStepIds.Contains("opkg"))
         {
@@ -1094,7 +1094,7 @@ public sealed class ProvisioningExecutor
     /// failed. Hard mismatches throw. WAN failures that the user allowed, and known
     /// remote-management limits, come back as warning text.
     /// </summary>
-    private static string Verify(ProvisioningPlan plan, RouterInfo state, bool allowRemoteManagementWarning, IReadOnlySet<string> failedStepIds, bool providerDnsIgnoreDeferred)
+    private static string Verify(ProvisioningPlan plan, RouterInfo state, bool allowRemoteManagementWarning, ISet<string> failedStepIds, bool providerDnsIgnoreDeferred)
     {
         var warnings = new List<string>();
         if (!failedStepIds.Contains("internet") && plan.Options.Internet.Enabled && plan.Options.Internet.VerifyAfterApply)

@@ -1,5 +1,7 @@
+using GarroTra.Core.Commands;
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
+using GarroTra.Core.Transport;
 
 namespace GarroTra.Core.Services;
 
@@ -47,4 +49,75 @@ public sealed class RemoteManagementApplyResult
     public int ActiveWebPort { get; init; }
     public string Warning { get; init; } = string.Empty;
     public bool HasWarning => !string.IsNullOrWhiteSpace(Warning);
+}
+
+/// <summary>
+/// Ports and access levels of the HTTP, HTTPS, Telnet and SSH services. When the web port that the
+/// client uses moves, the client follows it; the result is confirmed by a re-read.
+/// </summary>
+public sealed class RemoteManagementService
+{
+    private readonly RciClient _rci;
+    private readonly CommandExecutionService _commands;
+
+    public RemoteManagementService(RciClient rci, CommandExecutionService commands)
+    {
+        _rci = rci;
+        _commands = commands;
+    }
+
+    public static void Validate(RemoteManagementOptions options)
+    {
+        if (!options.Enabled) return;
+        var ports = new[] { options.HttpPort, options.HttpsPort, options.TelnetPort, options.SshPort };
+        if (ports.Any(x => x is < 1 or > 65535))
+            throw new ArgumentException("Порты служб управления должны быть от 1 до 65535.");
+        if (ports.Distinct().Count() != ports.Length)
+            throw new ArgumentException("Порты HTTP, HTTPS, Telnet и SSH не должны совпадать.");
+    }
+
+    /// <summary>
+    /// A command the router refuses does not stop the others; it and any setting the re-read does
+    /// not show come back as the warning.
+    /// </summary>
+    public async Task<RemoteManagementApplyResult> ApplyAsync(RemoteManagementOptions options, string protocol, int webPort, Action<string>? progress, CancellationToken cancellationToken)
+    {
+        Validate(options);
+        var scheme = string.IsNullOrWhiteSpace(protocol) ? "http" : protocol.Trim().ToLowerInvariant();
+        var newWebPort = scheme == "https" ? options.HttpsPort : options.HttpPort;
+        var moveCommand = scheme == "https" ? $"ip http ssl port {newWebPort}" : $"ip http port {newWebPort}";
+        var activePort = webPort;
+        var problems = new List<string>();
+        foreach (var command in CommandBuilder.RemoteManagement(options))
+        {
+            if (command == moveCommand && newWebPort != webPort)
+            {
+                var host = new Uri(_rci.BaseUrl).Host;
+                var moved = await _commands.ExecuteExpectedDisconnectAsync("Удалённое управление", command, cancellationToken);
+                if (!moved.Success) { problems.Add("роутер отклонил «" + command + "»"); continue; }
+                progress?.Invoke($"Web/RCI переходит на порт {newWebPort}; переподключаюсь…");
+                _rci.ChangeBaseUrl($"{scheme}://{host}:{newWebPort}");
+                await new RouterAvailabilityService(_rci, null).WaitAndReconnectAsync([_rci.BaseUrl, $"{scheme}://{host}:{webPort}"], TimeSpan.FromMinutes(2), progress, cancellationToken);
+                activePort = new Uri(_rci.BaseUrl).Port;
+                if (activePort != newWebPort) problems.Add($"Web/RCI остался на порту {activePort}");
+                continue;
+            }
+            var (ok, raw) = await _commands.TryExecuteAsync("Удалённое управление", command, 1, cancellationToken);
+            if (!ok && RciErrorClassifier.IsEulaNotAccepted(raw)) await _commands.ExecuteAsync("Удалённое управление", [command], 0, cancellationToken);
+            else if (!ok) problems.Add("роутер отклонил «" + command + "»");
+        }
+
+        var rm = (await new RouterDiscoveryService(_rci).ReadAsync(requireDetails: true, cancellationToken)).RemoteManagement;
+        var webLevel = options.WebAccess switch { RemoteWebAccessMode.Disabled => "private", RemoteWebAccessMode.HttpsOnly => "public ssl", _ => "public" };
+        if (!rm.HttpServiceEnabled || !rm.HttpsEnabled || !rm.TelnetServiceEnabled || !rm.SshServiceEnabled) problems.Add("не все службы управления включены");
+        if (rm.HttpPort != options.HttpPort || rm.HttpsPort != options.HttpsPort || rm.TelnetPort != options.TelnetPort || rm.SshPort != options.SshPort)
+            problems.Add($"порты после перечитывания: HTTP {rm.HttpPort}, HTTPS {rm.HttpsPort}, Telnet {rm.TelnetPort}, SSH {rm.SshPort}");
+        if (rm.WebSecurityLevel != webLevel || rm.TelnetSecurityLevel != (options.TelnetFromInternet ? "public" : "private") || rm.SshSecurityLevel != (options.SshFromInternet ? "public" : "private"))
+            problems.Add($"уровни доступа после перечитывания: Web {rm.WebSecurityLevel}, Telnet {rm.TelnetSecurityLevel}, SSH {rm.SshSecurityLevel}");
+        return new RemoteManagementApplyResult
+        {
+            ActiveWebPort = activePort,
+            Warning = problems.Count == 0 ? string.Empty : "Не подтверждено: " + string.Join("; ", problems) + "."
+        };
+    }
 }

@@ -1,0 +1,219 @@
+using System.Text.Json;
+using GarroTra.Core.Logging;
+using GarroTra.Core.Models;
+using GarroTra.Core.Parsing;
+using GarroTra.Core.Services;
+using GarroTra.Core.Transport;
+using GarroTra.Stubs.Router;
+
+namespace GarroTra.Tests;
+
+public class NetworkTests
+{
+    private static readonly CancellationToken None = CancellationToken.None;
+
+    private sealed class Session : IDisposable
+    {
+        public RouterStandIn Router = Harness.StartRouter("Secret123");
+        public SafeLog Log = Harness.Log();
+        public RciClient Rci;
+        public CommandExecutionService Commands;
+        public Session() { Rci = Harness.Client(Router, "Secret123"); Commands = new CommandExecutionService(Rci, Log); }
+        public Task<RouterInfo> ReadAsync() => new RouterDiscoveryService(Rci).ReadAsync(requireDetails: true, None);
+        public void Dispose() { Rci.Dispose(); Log.Dispose(); Router.Dispose(); }
+    }
+
+    [Fact]
+    public async Task AppliesDhcpStaticAndPppoeAndReportsAnUnconnectedPppoe()
+    {
+        using var s = new Session();
+        var service = new InternetAccessService(s.Commands);
+        var dhcp = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Dhcp, PhysicalInterface = "GigabitEthernet1", DhcpHostname = "office-gw" };
+        var stat = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Static, PhysicalInterface = "GigabitEthernet1", StaticIp = "203.0.113.10", StaticMask = "255.255.255.0", StaticGateway = "203.0.113.1" };
+        var pppoe = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Pppoe, PhysicalInterface = "GigabitEthernet1", PppoeUsername = "user1", PppoePassword = "Pa55word", ContinueIfUnavailable = true };
+        foreach (var options in new[] { dhcp, stat, pppoe })
+        {
+            Assert.Empty((await service.ApplyAsync(options, None)).Warnings);
+            Assert.Equal("", InternetAccessService.Verify(options, await s.ReadAsync()));
+        }
+        Assert.Contains("ip route default 203.0.113.1 GigabitEthernet1 auto", s.Router.RunningConfig);
+        Assert.Contains("connect via GigabitEthernet1", s.Router.RunningConfig);
+
+        // The WAN cable is out: the settings stay, the session does not come up.
+        await s.Commands.ExecuteAsync("test", ["interface GigabitEthernet1 down"]);
+        Assert.Empty((await service.ApplyAsync(pppoe, None)).Warnings);
+        Assert.Equal("PPPoE-сессия не установлена", InternetAccessService.Verify(pppoe, await s.ReadAsync()));
+    }
+
+    [Fact]
+    public async Task ReplacesDohListWithEightAndIgnoresProviderDns()
+    {
+        using var s = new Session();
+        var urls = Enumerable.Range(1, 10).Select(i => $"https://dns{i}.example/dns-query").ToList();
+        var options = new DnsOptions { Enabled = true, DohUrls = urls, WanInterface = "GigabitEthernet1", IgnoreProviderDns = true };
+
+        var result = await new DnsService(s.Commands).ApplyAsync(options, true, None);
+
+        Assert.True(result.HasWarning);
+        Assert.Equal(8, result.AppliedCount);
+        Assert.Contains("https://dns10.example/dns-query", result.Warning);
+        var state = await s.ReadAsync();
+        Assert.Equal(urls.Take(8), state.DohServers);
+        Assert.Contains("GigabitEthernet1", state.ProviderDnsIgnoredInterfaces);
+    }
+
+    [Fact]
+    public async Task ImportsBatRoutesOntoTargetAndAddsOneL2tpRouteOnce()
+    {
+        using var s = new Session();
+        await s.Commands.ExecuteAsync("test", ["ip route 10.0.0.0 255.0.0.0 GigabitEthernet1 auto reject", "ip route 192.0.2.0 255.255.255.0 GigabitEthernet1 auto"]);
+        var file = Path.Combine(Harness.TempFolder(), "routes.bat");
+        File.WriteAllLines(file, ["@echo off", "route add 10.0.0.0 mask 255.0.0.0 192.168.1.1", "route -p add 172.16.0.0 mask 255.240.0.0 192.168.1.1 metric 5"]);
+        var options = new RouteImportOptions { Enabled = true, SourceFile = file, TargetInterface = "GigabitEthernet1", DeleteOldOnTarget = true, BatchSize = 2 };
+
+        await new RouteImportService(s.Commands).ApplyAsync(options, await s.ReadAsync(), None);
+
+        var routes = (await s.ReadAsync()).Routes.Where(x => x.Target == "GigabitEthernet1").Select(x => $"{x.Network} {x.Mask} {x.Auto} {x.Reject}");
+        Assert.Equal(["10.0.0.0 255.0.0.0 True False", "172.16.0.0 255.240.0.0 True False"], routes.Order());
+
+        var single = new L2tpRouteOptions { Enabled = true, Network = "198.51.100.0", Mask = "255.255.255.0", L2tpInterface = "L2TP0" };
+        var routeService = new RouteImportService(s.Commands);
+        await routeService.ApplySingleAsync(single, await s.ReadAsync(), None);
+        await routeService.ApplySingleAsync(single, await s.ReadAsync(), None);
+        Assert.Single((await s.ReadAsync()).Routes, x => x.Network == "198.51.100.0" && x.Target == "L2TP0" && x.Auto);
+    }
+
+    [Fact]
+    public async Task CreatesManagedFirewallSetOnceAndRemovesIt()
+    {
+        using var s = new Session();
+        await s.Commands.ExecuteAsync("test", ["interface L2TP0", "interface L2TP0 peer 127.0.0.9"]);
+        var firewall = new FirewallService(s.Rci, s.Commands);
+        var options = new FirewallOptions { Enabled = true, L2tpInterface = "L2TP0" };
+
+        await firewall.ApplyAsync(options, await s.ReadAsync(), None);
+        await firewall.ApplyAsync(options, await s.ReadAsync(), None);
+
+        var state = await s.ReadAsync();
+        var rules = await firewall.FetchIndexedRulesAsync(None);
+        Assert.Equal(["tcp", "udp", "icmp"], rules.Where(x => x.Acl == "KQI_L2TP0_IN").Select(x => x.Protocol));
+        Assert.Contains(state.AclBindings, x => x is { InterfaceId: "L2TP0", Acl: "KQI_L2TP0_IN", Direction: "in" });
+
+        options.RemoveManagedSet = true;
+        await firewall.ApplyAsync(options, state, None);
+        state = await s.ReadAsync();
+        Assert.DoesNotContain(await firewall.FetchIndexedRulesAsync(None), x => FirewallService.IsManagedPermit(x, "KQI_L2TP0_IN"));
+        Assert.DoesNotContain(state.AclBindings, x => x.InterfaceId == "L2TP0");
+    }
+
+    [Fact]
+    public async Task AppliesRemoteManagementAndFollowsTheWebPort()
+    {
+        using var s = new Session();
+        var options = new RemoteManagementOptions
+        {
+            Enabled = true, HttpPort = Harness.FreePort(s.Router.Address), HttpsPort = 8443, TelnetPort = Harness.FreePort(s.Router.Address),
+            SshPort = Harness.FreePort(s.Router.Address), WebAccess = RemoteWebAccessMode.HttpsOnly, SshFromInternet = true
+        };
+
+        var result = await new RemoteManagementService(s.Rci, s.Commands).ApplyAsync(options, "http", s.Router.HttpPort, null, None);
+
+        Assert.False(result.HasWarning, result.Warning);
+        Assert.Equal(options.HttpPort, result.ActiveWebPort);
+        Assert.Equal(options.HttpPort, s.Router.HttpPort);
+        Assert.Equal($"http://{s.Router.Address}:{options.HttpPort}", s.Rci.BaseUrl);
+        var rm = (await s.ReadAsync()).RemoteManagement;
+        Assert.Equal((options.TelnetPort, options.SshPort, 8443), (rm.TelnetPort, rm.SshPort, rm.HttpsPort));
+        Assert.Equal(("public ssl", "private", "public"), (rm.WebSecurityLevel, rm.TelnetSecurityLevel, rm.SshSecurityLevel));
+    }
+
+    [Fact]
+    public async Task AppliesNtpServersPeriodAndSntpService()
+    {
+        using var s = new Session();
+        var options = new TimeSyncOptions { Enabled = true, NtpServers = ["0.ru.pool.ntp.org", "time.example", "TIME.example"], SyncPeriodMinutes = 720, LocalSntpServerEnabled = true };
+
+        await new TimeSyncService(s.Commands).ApplyAsync(options, None);
+
+        var time = (await s.ReadAsync()).TimeSync;
+        Assert.Equal(["0.ru.pool.ntp.org", "time.example"], time.NtpServers);
+        Assert.Equal(720, time.SyncPeriodMinutes);
+        Assert.True(time.LocalSntpServerEnabled);
+    }
+
+    [Fact]
+    public async Task ChangesLanAddressAndReconnectsThere()
+    {
+        using var s = new Session();
+        var newIp = Harness.NewAddress();
+        var options = new LanOptions { Enabled = true, InterfaceId = "Bridge0", NewIp = newIp, NewMask = "255.255.255.0" };
+
+        await new LanAddressService(s.Rci, s.Commands).ChangeAndReconnectAsync(options, "http", s.Router.HttpPort, null, None);
+
+        Assert.Equal(newIp, s.Router.Address);
+        Assert.Equal($"http://{newIp}:{s.Router.HttpPort}", s.Rci.BaseUrl);
+        Assert.Equal(newIp, (await s.ReadAsync()).Lan.IpAddress);
+        Assert.Contains("ip address " + newIp, s.Router.SavedConfig);
+    }
+
+    [Fact]
+    public void WritesTextAndJsonReport()
+    {
+        var result = new ProvisioningResult
+        {
+            StartedUtc = DateTime.UtcNow.AddMinutes(-2), FinishedUtc = DateTime.UtcNow, Errors = ["Firewall: ACL не подтверждена"],
+            FinalState = new RouterInfo { Model = "KN-1010", DeviceName = "Office" },
+            Steps = [new PlanStep { Id = "dns", Title = "DNS и DoH", Status = PlanStepStatus.Success, Result = "DoH настроен; серверов: 2.", Commands = [new PlanCommand { UnsafeCommand = "user admin password plain S3cret!!" }] }]
+        };
+
+        var (text, json) = new ReportService().Save(result);
+        try
+        {
+            Assert.Contains("[Success] DNS и DoH", File.ReadAllText(text));
+            Assert.Contains("Firewall: ACL не подтверждена", File.ReadAllText(text));
+            using var doc = JsonDocument.Parse(File.ReadAllText(json));
+            Assert.Equal("DoH настроен; серверов: 2.", doc.RootElement.GetProperty("steps")[0].GetProperty("Result").GetString());
+            Assert.DoesNotContain("S3cret", File.ReadAllText(json));
+        }
+        finally { File.Delete(text); File.Delete(json); }
+    }
+
+    [Fact]
+    public void DnsListRulesLimitDuplicatesAndUnsafeCombination()
+    {
+        var urls = Enumerable.Range(1, 10).Select(i => $"https://dns{i}.example/q").Prepend("HTTPS://DNS1.example/q").ToList();
+        var result = DnsService.NormalizeAndValidateDetailed(new DnsOptions { Enabled = true, DohUrls = urls });
+        Assert.Equal((10, 8, 2, true), (result.RequestedUrls.Count, result.AppliedUrls.Count, result.IgnoredUrls.Count, result.WasLimited));
+        Assert.Equal("HTTPS://DNS1.example/q", result.AppliedUrls[0]);
+
+        Assert.Throws<ArgumentException>(() => DnsService.NormalizeAndValidate(new DnsOptions { Enabled = true, IgnoreProviderDns = true }));
+        Assert.Throws<ArgumentException>(() => DnsService.NormalizeAndValidate(new DnsOptions { Enabled = true, DohUrls = ["http://dns.example/q"] }));
+    }
+
+    [Fact]
+    public void ReadsRouteFileVariantsAndBuildsTheDiff()
+    {
+        var file = Path.Combine(Harness.TempFolder(), "routes.txt");
+        File.WriteAllLines(file, ["rem list", "ROUTE ADD 10.1.2.3 MASK 255.255.0.0 192.168.1.1", "172.16.0.0 255.240.0.0", "# comment", "192.0.2.0/24", "198.51.100.7/32 office"]);
+        var routes = RouteImportService.ReadFile(file);
+        Assert.Equal(["10.1.0.0|255.255.0.0", "172.16.0.0|255.240.0.0", "192.0.2.0|255.255.255.0", "198.51.100.7|255.255.255.255"], routes.Select(x => x.Key));
+
+        File.WriteAllLines(file, ["10.0.0.0/33"]);
+        Assert.Throws<ArgumentException>(() => RouteImportService.ReadFile(file));
+        File.WriteAllLines(file, ["@echo off"]);
+        Assert.Throws<ArgumentException>(() => RouteImportService.ReadFile(file));
+
+        var current = new List<RouteInfo>
+        {
+            new() { Network = "10.1.0.0", Mask = "255.255.0.0", Target = "Wireguard0", Auto = true },
+            new() { Network = "172.16.0.0", Mask = "255.240.0.0", Target = "Wireguard0", Auto = true, Reject = true },
+            new() { Network = "203.0.113.0", Mask = "255.255.255.0", Target = "Wireguard0", Auto = true },
+            new() { Network = "0.0.0.0", Mask = "0.0.0.0", Target = "Wireguard0" },
+            new() { Network = "192.0.2.0", Mask = "255.255.255.0", Target = "L2TP0", Auto = true },
+        };
+        var diff = RouteImportService.BuildDiff(current, routes.Append(routes[0]), "wireguard0", deleteOld: true, exclusive: false);
+        string Nets<T>(IEnumerable<T> list, Func<T, string> net) => string.Join(",", list.Select(net));
+        Assert.Equal("192.0.2.0,198.51.100.7 | 172.16.0.0 | 203.0.113.0 | 10.1.0.0",
+            $"{Nets(diff.Add, x => x.Network)} | {Nets(diff.Fix, x => x.Network)} | {Nets(diff.Delete, x => x.Network)} | {Nets(diff.Keep, x => x.Network)}");
+    }
+}
