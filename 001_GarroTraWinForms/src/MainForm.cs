@@ -1,10 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Threading;
-using GarroTra.Core.Apply;
-using GarroTra.Core.Infrastructure;
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
-using GarroTra.Core.Networking;
 using GarroTra.Core.Security;
 using GarroTra.Core.Services;
 using GarroTra.Core.Transport;

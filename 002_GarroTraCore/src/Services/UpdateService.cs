@@ -127,7 +127,7 @@ public sealed class UpdateService : IDisposable
     public static void OpenContainingFolder(string path) =>
         Process.Start(Environment.OSVersion.Platform == PlatformID.Win32NT
             ? new ProcessStartInfo("explorer.exe", $"/select,\"{path}\"") { UseShellExecute = true }
-            : new ProcessStartInfo(Path.GetDirectoryName(path)!) { UseShellExecute = true })?.Dispose();
+            : new ProcessStartInfo("xdg-open", Path.GetDirectoryName(path)!))?.Dispose();
 
     public static void LaunchInstaller(string path) => Process.Start(new ProcessStartInfo(path) { UseShellExecute = true })?.Dispose();
 
