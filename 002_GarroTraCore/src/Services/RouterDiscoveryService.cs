@@ -103,7 +103,7 @@ public sealed class RouterDiscoveryService
             info.Interfaces.Add(detail.Id);
             var roles = Items(e, "role").Select(x => x.ToString()).ToList();
             if (roles.Contains("inet")) info.WanInterfaces.Add(detail.Id);
-            if (info.Lan.InterfaceId.Length == 0 && (detail.Address == host || roles.Contains("lan")) || detail.Address == host)
+            if (detail.Address == host || info.Lan.InterfaceId.Length == 0 && roles.Contains("lan"))
                 info.Lan = new LanInfo { InterfaceId = detail.Id, IpAddress = detail.Address, Mask = detail.Mask };
         }
     }
@@ -164,7 +164,7 @@ public sealed class RouterDiscoveryService
         var detail = info.InterfaceDetails.FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase));
         if (detail is null)
         {
-            detail = new InterfaceDetail { Id = id, Description = Unquote(Setting("description")) };
+            detail = new InterfaceDetail { Id = id };
             info.InterfaceDetails.Add(detail);
             info.Interfaces.Add(id);
         }
@@ -173,7 +173,7 @@ public sealed class RouterDiscoveryService
         foreach (var m in settings.Select(x => Regex.Match(x, @"^ip access-group (\S+) (in|out)$")).Where(m => m.Success))
             info.AclBindings.Add(new AclBinding { InterfaceId = id, Acl = m.Groups[1].Value, Direction = m.Groups[2].Value });
 
-        var isGlobal = settings.Any(x => x.StartsWith("ip global") );
+        var isGlobal = settings.Any(x => x.StartsWith("ip global"));
         if (id.StartsWith("L2TP", StringComparison.OrdinalIgnoreCase))
         {
             info.L2tpInterfaces.Add(new L2tpInterfaceInfo
