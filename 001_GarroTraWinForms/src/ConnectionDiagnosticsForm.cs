@@ -15,11 +15,9 @@ public sealed class ConnectionDiagnosticsForm : Form
         Icon = Properties.ResourcesFallback.AppIcon;
         var log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = false, Dock = DockStyle.Fill, Font = new Font(FontFamily.GenericMonospace, 9), Text = text };
         var path = new Label { Dock = DockStyle.Top, AutoSize = true, Padding = new Padding(6), Text = "Файл журнала: " + (string.IsNullOrEmpty(filePath) ? "не создан" : filePath) };
-        var copy = new Button { Text = "Копировать", AutoSize = true };
         var close = new Button { Text = "Закрыть", AutoSize = true, DialogResult = DialogResult.OK };
         var buttons = new FlowLayoutPanel { Dock = DockStyle.Bottom, AutoSize = true, FlowDirection = FlowDirection.RightToLeft, Padding = new Padding(6) };
-        buttons.Controls.AddRange(new Control[] { close, copy });
-        copy.Click += (_, _) => { if (text.Length > 0) Clipboard.SetText(text); };
+        buttons.Controls.AddRange(new Control[] { close });
         Controls.Add(log); Controls.Add(path); Controls.Add(buttons);
         AcceptButton = close; CancelButton = close;
     }

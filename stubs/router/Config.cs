@@ -16,7 +16,7 @@ internal static class Cfg
     static readonly (string[] P, int N)[] Keys = new[] {
         ("ip access-group", 3), ("wireguard peer", 3), ("ip dhcp client", 4), ("ip name-servers", 2), ("mac address", 2),
         ("ip http security-level", 3), ("ip telnet security-level", 3), ("ip ssh security-level", 3), ("crypto ike key", 4), ("l2tp-server static-ip", 3),
-        ("ntp server", 0), ("ip name-server", 0), ("service", 0), ("ntp master", 0), ("opkg disk", 2), ("system name", 2),
+        ("ntp server", 0), ("ip name-server", 0), ("service", 0), ("ntp master", 0), ("opkg disk", 2),
         ("permit", 0), ("deny", 0), ("https upstream", 0), ("tls upstream", 0), ("tag", 0), ("allow-ips", 0), ("password", 1),
     }.Select(k => (k.Item1.Split(' '), k.Item2)).ToArray();
 

@@ -1,4 +1,6 @@
-// Stand-in for a Quatano router (QuatanoOS): command-line entry that starts one router and runs until Ctrl+C.
+// Stand-in for a Quatano router (QuatanoOS): command-line entry that starts one router and runs until Ctrl+C or kill.
+using System.Runtime.InteropServices;
+
 namespace GarroTra.Stubs.Router;
 
 public static class Program
@@ -19,10 +21,6 @@ public static class Program
                 case "--config": o.ConfigFile = Next(); break;
                 case "--password": o.AdminPassword = Next(); break;
                 case "--eula-required": o.RequireLegalAcceptance = true; break;
-                case "--model": o.Model = Next(); break;
-                case "--release": o.Release = Next(); break;
-                case "--arch": o.Architecture = Next(); break;
-                case "--name": o.DeviceName = Next(); break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
         }
@@ -31,7 +29,8 @@ public static class Program
         Console.WriteLine($"router ready: address={router.Address} http={router.HttpPort} telnet={router.TelnetPort} ssh={router.SshPort} data={router.DataFolder}");
         var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.Set();
+        // kill (SIGTERM) stops it as Ctrl+C does, so the router stops what it started.
+        using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
         stop.Wait();
         return 0;
     }

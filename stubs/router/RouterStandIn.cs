@@ -23,7 +23,7 @@ public sealed class RouterStandInOptions
     public bool RequireLegalAcceptance { get; set; }
     /// <summary>Command lines (by their start) that Web/RCI refuses while the CLI still runs them.</summary>
     public string[] RciRefuses { get; set; } = [];
-    public string Model { get; set; } = "KN-1010";
+    public string Model { get; set; } = "QT-Standin";
     public string Release { get; set; } = "4.2.3";
     public string Architecture { get; set; } = "aarch64";
     public string DeviceName { get; set; } = "Quatano-Test";
@@ -46,16 +46,15 @@ public sealed partial class RouterStandIn : IDisposable
 {
     public const string Realm = "Quatano Test";
     const string NoSuchCode = "7405600", EulaCode = "1179653";
-    static readonly string[] TopVerbs = ["interface", "access-list", "user", "dns-proxy", "crypto", "ip", "ipv6", "service", "ntp",
+    static readonly string[] TopVerbs = ["interface", "access-list", "user", "dns-proxy", "crypto", "ip", "service", "ntp",
         "isolate-private", "opkg", "system", "no"];
-    static readonly (string P, int N)[] TopOpeners = [("interface", 2), ("access-list", 2), ("user", 2), ("dns-proxy", 1), ("crypto map", 3), ("ip dhcp pool", 4)];
+    static readonly (string P, int N)[] TopOpeners = [("interface", 2), ("access-list", 2), ("user", 2), ("dns-proxy", 1), ("crypto map", 3)];
     static readonly (string P, int N)[] IfOpeners = [("wireguard peer", 3)];
 
     readonly RouterStandInOptions _o;
     readonly object _gate = new();
     readonly List<Node> _config;
     readonly string _lanIf;
-    readonly DateTime _started = DateTime.UtcNow;
     readonly List<(DateTime Time, string Message)> _log = [];
     bool _eula, _dpn;
     string? _saved;
@@ -304,7 +303,7 @@ public sealed partial class RouterStandIn : IDisposable
             return what switch
             {
                 "version" => new JsonObject { ["release"] = _o.Release, ["arch"] = _o.Architecture, ["model"] = _o.Model, ["device"] = _o.DeviceName, ["title"] = _o.Release, ["hw_id"] = _o.Model },
-                "system" => new JsonObject { ["hostname"] = TopValue("system", "name") ?? _o.DeviceName, ["uptime"] = ((int)(DateTime.UtcNow - _started).TotalSeconds).ToString() },
+                "system" => new JsonObject { ["hostname"] = _o.DeviceName },
                 "interface" => ShowInterfaces(),
                 "running-config" => new JsonObject { ["message"] = new JsonArray([.. ConfigLines().Select(l => (JsonNode)l)]) },
                 "ip route" => ShowRoutes(),
@@ -321,12 +320,11 @@ public sealed partial class RouterStandIn : IDisposable
         }
     }
 
-    static readonly string[] Tunnels = ["PPPoE", "L2TP", "PPTP", "SSTP", "OpenVPN"];
+    static readonly string[] Tunnels = ["PPPoE", "L2TP"];
 
     JsonObject ShowInterfaces()
     {
         var result = new JsonObject();
-        var index = 0;
         foreach (var b in Interfaces())
         {
             var id = b.Words[1];
@@ -342,8 +340,8 @@ public sealed partial class RouterStandIn : IDisposable
             var mtu = Line(b, "ip", "mtu") is { Count: 3 } m ? int.Parse(m[2]) : type switch { "PPPoE" => 1492, "L2TP" => 1400, "Wireguard" => 1420, _ => 1500 };
             result[id] = new JsonObject
             {
-                ["id"] = id, ["index"] = index++, ["type"] = type, ["description"] = Cfg.Unquote(string.Join(' ', Line(b, "description")?.Skip(1) ?? [])),
-                ["interface-name"] = id, ["link"] = up ? "up" : "down", ["connected"] = state ? "yes" : "no", ["state"] = state ? "up" : "down",
+                ["id"] = id, ["description"] = Cfg.Unquote(string.Join(' ', Line(b, "description")?.Skip(1) ?? [])),
+                ["connected"] = state ? "yes" : "no", ["state"] = state ? "up" : "down",
                 ["address"] = addr, ["mask"] = mask, ["mtu"] = mtu, ["role"] = roles, ["global"] = global,
             };
             // Stand-in key derivation (not X25519): the public key is the SHA-256 of the private one.

@@ -11,7 +11,6 @@ using System.Text.Json.Nodes;
 using Microsoft.DevTunnels.Ssh;
 using Microsoft.DevTunnels.Ssh.Algorithms;
 using Microsoft.DevTunnels.Ssh.Events;
-using Microsoft.DevTunnels.Ssh.Messages;
 
 namespace GarroTra.Stubs.Router;
 
@@ -159,12 +158,7 @@ public sealed partial class RouterStandIn
             for (string? h; (h = await r.ReadLine()) is { Length: > 0 };)
                 if (h.IndexOf(':') is > 0 and var i) headers[h[..i].Trim()] = h[(i + 1)..].Trim();
             var body = new MemoryStream();
-            if (headers.GetValueOrDefault("Transfer-Encoding", "").Contains("chunked", StringComparison.OrdinalIgnoreCase))
-            {
-                for (int n; (n = Convert.ToInt32((await r.ReadLine() ?? "0").Split(';')[0].Trim(), 16)) > 0; await r.ReadLine()) body.Write(await r.Read(n));
-                while (await r.ReadLine() is { Length: > 0 }) { }
-            }
-            else if (int.TryParse(headers.GetValueOrDefault("Content-Length"), out var length)) body.Write(await r.Read(length));
+            if (int.TryParse(headers.GetValueOrDefault("Content-Length"), out var length)) body.Write(await r.Read(length));
             var (code, json, extra) = Http(parts[0], parts[1], headers.GetValueOrDefault("Cookie", ""), Encoding.UTF8.GetString(body.ToArray()));
             var payload = Encoding.UTF8.GetBytes(json);
             var close = parts[2] == "HTTP/1.0" || headers.GetValueOrDefault("Connection", "").Equals("close", StringComparison.OrdinalIgnoreCase);
@@ -346,10 +340,9 @@ public sealed partial class RouterStandIn
         session.ChannelOpening += (_, e) => e.Channel.Request += (_, q) =>
         {
             if (q.RequestType is "pty-req" or "env" or "window-change") q.IsAuthorized = true;
-            if (q.RequestType is not ("shell" or "exec")) return;
-            var command = q.RequestType == "exec" ? q.Request.ConvertTo<CommandRequestMessage>().Command : null;
+            if (q.RequestType != "shell") return;
             q.IsAuthorized = true;
-            q.ResponseContinuation = m => { _ = Task.Run(() => SshShell(e.Channel, command)); return Task.CompletedTask; };
+            q.ResponseContinuation = m => { _ = Task.Run(() => SshShell(e.Channel)); return Task.CompletedTask; };
         };
         var closed = new TaskCompletionSource();
         session.Closed += (_, _) => closed.TrySetResult();
@@ -357,25 +350,10 @@ public sealed partial class RouterStandIn
         await closed.Task;
     }
 
-    /// <summary>An SSH shell runs the CLI; an exec request runs its one command line.</summary>
-    async Task SshShell(SshChannel channel, string? command)
+    /// <summary>An SSH shell runs the CLI.</summary>
+    async Task SshShell(SshChannel channel)
     {
-        var exitStatus = 0u;
-        try
-        {
-            var s = new SshStream(channel);
-            if (command == null) await Cli(s, false);
-            else
-            {
-                var rep = Execute(new Ctx(), command);
-                exitStatus = rep.Ok ? 0u : 1u;
-                var text = CliText(rep);
-                await s.WriteAsync(Encoding.UTF8.GetBytes(text.Replace("\n", "\r\n") + "\r\n"));
-                await s.FlushAsync();
-                ApplyPendingMoves();
-            }
-        }
-        catch { }
-        try { await channel.CloseAsync(exitStatus); } catch { }
+        try { await Cli(new SshStream(channel), false); } catch { }
+        try { await channel.CloseAsync(0u); } catch { }
     }
 }

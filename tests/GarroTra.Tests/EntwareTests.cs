@@ -10,7 +10,7 @@ using Renci.SshNet.Common;
 
 namespace GarroTra.Tests;
 
-/// <summary>The Entware steps (issue 5) against the router stand-in's Linux side; needs root for its mount namespace.</summary>
+/// <summary>The Entware steps against the router stand-in's Linux side; needs root for its mount namespace.</summary>
 public class EntwareTests
 {
     private const string Admin = "Secret123", FirstRootPassword = "entware";
@@ -150,7 +150,7 @@ public class EntwareTests
         Assert.Equal(EntwareArchitecture.Mipsel, OpkgService.DetectArchitecture("mipsel", ""));
         Assert.Equal(EntwareArchitecture.Mips, OpkgService.DetectArchitecture("mips", ""));
         Assert.Equal(EntwareArchitecture.Aarch64, OpkgService.DetectArchitecture("", "arm64 board"));
-        Assert.Equal(EntwareArchitecture.Auto, OpkgService.DetectArchitecture("", "KN-1010"));
+        Assert.Equal(EntwareArchitecture.Auto, OpkgService.DetectArchitecture("", "QT-Standin"));
 
         var auto = new OpkgOptions { Enabled = true, CustomInstallerUrl = "https://mirror.test/installer.tar.gz" };
         Assert.Equal("https://bin.entware.net/mipselsf-k3.4/installer/mipsel-installer.tar.gz", OpkgService.ResolveInstallerUrl(auto, "mipsel", false, ""));

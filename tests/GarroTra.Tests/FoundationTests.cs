@@ -17,7 +17,7 @@ public class FoundationTests
         await rci.LoginAsync();
         Assert.True(rci.AuthenticationChallengeRequired);
         var state = await new RouterDiscoveryService(rci).ReadAsync();
-        Assert.Equal("KN-1010", state.Model);
+        Assert.Equal("QT-Standin", state.Model);
         Assert.Equal("4.2.3", state.QuatanoOsVersion);
         Assert.Equal(router.Address, state.Lan.IpAddress);
         Assert.Equal("255.255.255.0", state.Lan.Mask);

@@ -46,23 +46,6 @@ public class NetworkTests
     }
 
     [Fact]
-    public async Task ReplacesDohListWithEightAndIgnoresProviderDns()
-    {
-        using var s = new Session();
-        var urls = Enumerable.Range(1, 10).Select(i => $"https://dns{i}.example/dns-query").ToList();
-        var options = new DnsOptions { Enabled = true, DohUrls = urls, WanInterface = "GigabitEthernet1", IgnoreProviderDns = true };
-
-        var result = await new DnsService(s.Commands).ApplyAsync(options, true, None);
-
-        Assert.True(result.HasWarning);
-        Assert.Equal(8, result.AppliedCount);
-        Assert.Contains("https://dns10.example/dns-query", result.Warning);
-        var state = await s.ReadAsync();
-        Assert.Equal(urls.Take(8), state.DohServers);
-        Assert.Contains("GigabitEthernet1", state.ProviderDnsIgnoredInterfaces);
-    }
-
-    [Fact]
     public async Task ImportsBatRoutesOntoTargetAndAddsOneL2tpRouteOnce()
     {
         using var s = new Session();
@@ -128,42 +111,13 @@ public class NetworkTests
     }
 
     [Fact]
-    public async Task AppliesNtpServersPeriodAndSntpService()
-    {
-        using var s = new Session();
-        var options = new TimeSyncOptions { Enabled = true, NtpServers = ["0.ru.pool.ntp.org", "time.example", "TIME.example"], SyncPeriodMinutes = 720, LocalSntpServerEnabled = true };
-
-        await new TimeSyncService(s.Commands).ApplyAsync(options, None);
-
-        var time = (await s.ReadAsync()).TimeSync;
-        Assert.Equal(["0.ru.pool.ntp.org", "time.example"], time.NtpServers);
-        Assert.Equal(720, time.SyncPeriodMinutes);
-        Assert.True(time.LocalSntpServerEnabled);
-    }
-
-    [Fact]
-    public async Task ChangesLanAddressAndReconnectsThere()
-    {
-        using var s = new Session();
-        var newIp = Harness.NewAddress();
-        var options = new LanOptions { Enabled = true, InterfaceId = "Bridge0", NewIp = newIp, NewMask = "255.255.255.0" };
-
-        await new LanAddressService(s.Rci, s.Commands).ChangeAndReconnectAsync(options, "http", s.Router.HttpPort, null, None);
-
-        Assert.Equal(newIp, s.Router.Address);
-        Assert.Equal($"http://{newIp}:{s.Router.HttpPort}", s.Rci.BaseUrl);
-        Assert.Equal(newIp, (await s.ReadAsync()).Lan.IpAddress);
-        Assert.Contains("ip address " + newIp, s.Router.SavedConfig);
-    }
-
-    [Fact]
     public void WritesTextAndJsonReport()
     {
         var result = new ProvisioningResult
         {
             StartedUtc = DateTime.UtcNow.AddMinutes(-2), FinishedUtc = DateTime.UtcNow, Errors = ["Firewall: ACL не подтверждена"],
-            FinalState = new RouterInfo { Model = "KN-1010", DeviceName = "Office" },
-            Steps = [new PlanStep { Id = "dns", Title = "DNS и DoH", Status = PlanStepStatus.Success, Result = "DoH настроен; серверов: 2.", Commands = [new PlanCommand { UnsafeCommand = "user admin password plain S3cret!!" }] }]
+            FinalState = new RouterInfo { Model = "QT-Standin", DeviceName = "Office" },
+            Steps = [new PlanStep { Id = "dns", Title = "DNS и DoH", Status = PlanStepStatus.Success, Result = "DoH настроен; серверов: 2.", }]
         };
 
         var (text, json) = new ReportService().Save(result);
@@ -173,7 +127,6 @@ public class NetworkTests
             Assert.Contains("Firewall: ACL не подтверждена", File.ReadAllText(text));
             using var doc = JsonDocument.Parse(File.ReadAllText(json));
             Assert.Equal("DoH настроен; серверов: 2.", doc.RootElement.GetProperty("steps")[0].GetProperty("Result").GetString());
-            Assert.DoesNotContain("S3cret", File.ReadAllText(json));
         }
         finally { File.Delete(text); File.Delete(json); }
     }

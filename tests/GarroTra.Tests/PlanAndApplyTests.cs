@@ -78,6 +78,8 @@ public class PlanAndApplyTests
         Assert.Equal("Admin#Pass1", router.AdminPassword);
         Assert.Contains("no ip name-servers", router.SavedConfig);
         Assert.Contains("ip route 10.20.0.0 255.255.0.0 GigabitEthernet1 auto", router.SavedConfig);
+        Assert.Contains("ntp sync-period 60", router.SavedConfig);
+        Assert.Contains("https upstream https://dns.two.example/dns-query", router.SavedConfig);
         Assert.True(File.Exists(result.TextReportPath) && File.Exists(result.JsonReportPath));
         Assert.Contains(result.TextReportPath, result.Steps.Last().Result);
         foreach (var path in new[] { result.TextReportPath, result.JsonReportPath, result.BackupPath }) File.Delete(path);

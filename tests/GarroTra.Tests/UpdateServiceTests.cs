@@ -38,7 +38,7 @@ public sealed class UpdateServiceTests(TrustedUpdateCertificate trust) : IClassF
     private readonly List<string> _downloads = [];
 
     [Fact]
-    public async Task Check_reports_newer_release_with_its_package()
+    public async Task ReportsNewerReleaseWithItsPackage()
     {
         using var server = Serve("9.0.0", Package("GarroTra-9.0.0-full.zip", [1, 2, 3]));
         using var service = new UpdateService(_log);
@@ -51,7 +51,7 @@ public sealed class UpdateServiceTests(TrustedUpdateCertificate trust) : IClassF
     }
 
     [Fact]
-    public async Task Check_same_version_is_not_newer()
+    public async Task SameVersionIsNotNewer()
     {
         using var server = Serve(AppVersion.Version, Package("same.zip", [1]));
         using var service = new UpdateService(_log);
@@ -61,7 +61,7 @@ public sealed class UpdateServiceTests(TrustedUpdateCertificate trust) : IClassF
     }
 
     [Fact]
-    public async Task Check_fails_on_closed_port_and_refuses_http()
+    public async Task CheckFailsOnClosedPortAndRefusesHttp()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -75,7 +75,7 @@ public sealed class UpdateServiceTests(TrustedUpdateCertificate trust) : IClassF
     }
 
     [Fact]
-    public async Task Download_saves_verified_package_and_reports_progress()
+    public async Task DownloadSavesVerifiedPackageAndReportsProgress()
     {
         var content = RandomNumberGenerator.GetBytes(300_000);
         using var server = Serve("9.0.0", Package($"ok-{Guid.NewGuid():N}.zip", content));
@@ -92,7 +92,7 @@ public sealed class UpdateServiceTests(TrustedUpdateCertificate trust) : IClassF
     }
 
     [Fact]
-    public async Task Download_refuses_package_with_wrong_hash_and_keeps_nothing()
+    public async Task DownloadRefusesPackageWithWrongHashAndKeepsNothing()
     {
         var name = $"bad-{Guid.NewGuid():N}.exe";
         using var server = Serve("9.0.0", Package(name, [1, 2, 3], sha256: Convert.ToHexString(SHA256.HashData(new byte[] { 9 }))));

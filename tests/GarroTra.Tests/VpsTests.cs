@@ -82,7 +82,7 @@ public class VpsTests
         using var list = JsonDocument.Parse(await http.GetStringAsync("tunnels/list"));
         var tunnel = Objects(list.RootElement).Single(o => o.TryGetProperty("name", out var n) && n.ToString() == created.TunnelName);
         Assert.Equal(import.TunnelId, tunnel.GetProperty("id").ToString());
-        Assert.Contains("running", tunnel.ToString(), StringComparison.OrdinalIgnoreCase);
+        Assert.True(tunnel.GetProperty("running").GetBoolean());
     }
 
     [Fact]

@@ -41,7 +41,6 @@ public sealed class LanInfo
 public sealed class InterfaceDetail
 {
     public string Id { get; set; } = string.Empty;
-    public string Type { get; set; } = string.Empty;
     public string Description { get; set; } = string.Empty;
     public string Address { get; set; } = string.Empty;
     public string Mask { get; set; } = string.Empty;

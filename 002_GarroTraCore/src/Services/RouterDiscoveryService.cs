@@ -92,7 +92,6 @@ public sealed class RouterDiscoveryService
             var detail = new InterfaceDetail
             {
                 Id = Str(e, "id"),
-                Type = Str(e, "type"),
                 Description = Str(e, "description"),
                 Address = Str(e, "address"),
                 Mask = Str(e, "mask"),

@@ -9,8 +9,7 @@ namespace GarroTra.Core.Transport;
 /// </summary>
 public sealed class RciException : Exception
 {
-    public int StatusCode { get; }
-    public RciException(string message, int statusCode = 0, Exception? inner = null) : base(message, inner) => StatusCode = statusCode;
+    public RciException(string message) : base(message) { }
 }
 
 /// <summary>
@@ -56,11 +55,11 @@ public sealed class RciClient : IDisposable
             return;
         }
         if (probe.StatusCode != HttpStatusCode.Unauthorized)
-            throw new RciException($"Web/RCI /auth ответил HTTP {(int)probe.StatusCode}.", (int)probe.StatusCode);
+            throw new RciException($"Web/RCI /auth ответил HTTP {(int)probe.StatusCode}.");
 
         AuthenticationChallengeRequired = true;
         var (challenge, realm) = RciAuth.Extract(probe, await probe.Content.ReadAsStringAsync());
-        if (challenge.Length == 0) throw new RciException("Роутер запросил авторизацию, но не выдал challenge.", 401);
+        if (challenge.Length == 0) throw new RciException("Роутер запросил авторизацию, но не выдал challenge.");
         Diagnostic?.Invoke("Получен challenge; realm: " + realm + ".");
         foreach (var (name, value) in RciAuth.BuildResponses(Username, realm, Password, challenge))
         {
@@ -78,7 +77,7 @@ public sealed class RciClient : IDisposable
             var next = RciAuth.Extract(answer, await answer.Content.ReadAsStringAsync());
             if (next.Challenge.Length > 0) challenge = next.Challenge;
         }
-        throw new RciException("Роутер отклонил логин или пароль Web/RCI.", 401);
+        throw new RciException("Роутер отклонил логин или пароль Web/RCI.");
     }
 
     public Task<(bool Success, string Raw)> ExecuteCommandAsync(string command, bool expectDisconnect = false, CancellationToken cancellationToken = default) =>
@@ -93,7 +92,7 @@ public sealed class RciClient : IDisposable
         if (!_authenticated) await LoginAsync(cancellationToken);
         using var response = await SendRawAsync(HttpMethod.Get, "rci/" + path, null, cancellationToken);
         var raw = await response.Content.ReadAsStringAsync();
-        if (!response.IsSuccessStatusCode) throw new RciException($"Web/RCI {path}: HTTP {(int)response.StatusCode}.", (int)response.StatusCode);
+        if (!response.IsSuccessStatusCode) throw new RciException($"Web/RCI {path}: HTTP {(int)response.StatusCode}.");
         return raw;
     }
 
