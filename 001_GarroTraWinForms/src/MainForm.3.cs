@@ -139,9 +139,10 @@ public sealed partial class MainForm : Form
     private static Label Warning(string text) => new() { Text = "⚠ " + text, AutoSize = true, MaximumSize = new Size(900, 0), ForeColor = Color.DarkRed, Margin = new Padding(0, 8, 0, 8) };
     /// <summary>
     /// Stops the pending debounced save before saving directly, so the same settings are not
-    /// written twice.
+    /// written twice. A number box still being typed into is not read (that would commit its
+    /// half-typed text): the save waits until it is left.
     /// </summary>
-    private void cd(object? e, EventArgs x) { _saveDebounce.Stop(); SaveWizardSettingsSafely(); }
+    private void cd(object? e, EventArgs x) { _saveDebounce.Stop(); if (WizardControls().Any(c => c.Control is NumericUpDown { ContainsFocus: true })) _saveDebounce.Start(); else SaveWizardSettingsSafely(); }
     /// <summary>
     /// Same as above but on closing, so edits still inside the debounce window are not lost.
     /// </summary>

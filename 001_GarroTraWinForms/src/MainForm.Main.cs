@@ -675,7 +675,7 @@ public sealed partial class MainForm
                 CustomInstallerUrl = _opkgInstallerUrl.Text.Trim(), UpdatePackageIndex = _opkgUpdate.Checked, WaitMinutes = (int)_opkgWait.Value
             },
             // Root password change runs inside Entware, so it only counts while OPKG is on.
-            RootPassword = new() { Enabled = _opkgEnable.Checked && _rootPasswordEnable.Checked, NewPassword = _rootPassword.Text, SshPort = (int)_rootSshPort.Value, VerifyLogin = _rootPasswordVerify.Checked },
+            RootPassword = new() { Enabled = _rootPasswordEnable.Checked, NewPassword = _rootPassword.Text, SshPort = (int)_rootSshPort.Value, VerifyLogin = _rootPasswordVerify.Checked },
             AwgManager = new()
             {
                 Enabled = _awgEnable.Checked, ThirdPartyConsent = _awgConsent.Checked, InstallOrUpdate = _awgInstallUpdate.Checked, StartAfterInstall = _awgStart.Checked,

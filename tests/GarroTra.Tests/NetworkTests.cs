@@ -29,19 +29,24 @@ public class NetworkTests
         using var s = new Session();
         var service = new InternetAccessService(s.Commands);
         var dhcp = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Dhcp, PhysicalInterface = "GigabitEthernet1", DhcpHostname = "office-gw" };
-        var stat = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Static, PhysicalInterface = "GigabitEthernet1", StaticIp = "203.0.113.10", StaticMask = "255.255.255.0", StaticGateway = "203.0.113.1" };
+        var stat = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Static, PhysicalInterface = "GigabitEthernet1", StaticIp = "203.0.113.10", StaticMask = "255.255.255.0", StaticGateway = "203.0.113.1", PhysicalMtu = 1400 };
         var pppoe = new InternetAccessOptions { Enabled = true, Mode = InternetConnectionMode.Pppoe, PhysicalInterface = "GigabitEthernet1", PppoeUsername = "user1", PppoePassword = "Pa55word", ContinueIfUnavailable = true };
-        foreach (var options in new[] { dhcp, stat, pppoe })
+        // Discovery's gateway comes from the routing table (the DHCP lease, the static route); the port's MTU from the router.
+        foreach (var (options, id, gateway, mtu) in new[] { (dhcp, "GigabitEthernet1", "100.64.0.1", 1500), (stat, "GigabitEthernet1", "203.0.113.1", 1400),
+                     (dhcp, "GigabitEthernet1", "100.64.0.1", 1400), (pppoe, "PPPoE0", "", 1400) })
         {
-            Assert.Empty((await service.ApplyAsync(options, None)).Warnings);
-            Assert.Equal("", InternetAccessService.Verify(options, await s.ReadAsync()));
+            Assert.Empty((await service.ApplyAsync(options, await s.ReadAsync(), None)).Warnings);
+            var state = await s.ReadAsync();
+            Assert.Equal("", InternetAccessService.Verify(options, state));
+            var connection = state.InternetConnections.Single(x => x.InterfaceId == id);
+            Assert.Equal((gateway, mtu), (connection.Gateway, connection.PhysicalMtu));
         }
-        Assert.Contains("ip route default 203.0.113.1 GigabitEthernet1 auto", s.Router.RunningConfig);
+        Assert.DoesNotContain("ip route default", s.Router.RunningConfig);
         Assert.Contains("connect via GigabitEthernet1", s.Router.RunningConfig);
 
         // The WAN cable is out: the settings stay, the session does not come up.
         await s.Commands.ExecuteAsync("test", ["interface GigabitEthernet1 down"]);
-        Assert.Empty((await service.ApplyAsync(pppoe, None)).Warnings);
+        Assert.Empty((await service.ApplyAsync(pppoe, await s.ReadAsync(), None)).Warnings);
         Assert.Equal("PPPoE-сессия не установлена", InternetAccessService.Verify(pppoe, await s.ReadAsync()));
     }
 

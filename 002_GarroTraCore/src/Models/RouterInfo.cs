@@ -46,6 +46,7 @@ public sealed class InterfaceDetail
     public string Address { get; set; } = string.Empty;
     public string Mask { get; set; } = string.Empty;
     public string Gateway { get; set; } = string.Empty;
+    public int Mtu { get; set; }
     public List<string> DnsServers { get; set; } = [];
     public bool IsUp { get; set; }
 }

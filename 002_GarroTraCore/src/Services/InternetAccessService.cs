@@ -45,12 +45,16 @@ public sealed class InternetAccessService
 
     /// <summary>
     /// Every setting command must succeed; only the PPPoE <c>connect</c> may fail, and then only as
-    /// a warning when the user allowed continuing.
+    /// a warning when the user allowed continuing. A mode other than static drops the static
+    /// default routes out of the port.
     /// </summary>
-    public async Task<InternetApplyResult> ApplyAsync(InternetAccessOptions options, CancellationToken cancellationToken)
+    public async Task<InternetApplyResult> ApplyAsync(InternetAccessOptions options, RouterInfo state, CancellationToken cancellationToken)
     {
         Validate(options);
         var result = new InternetApplyResult();
+        if (options.Mode != InternetConnectionMode.Static)
+            foreach (var route in state.Routes.Where(r => Util.IsDefaultRoute(r.Network, r.Mask) && r.Description.Equals(options.PhysicalInterface, StringComparison.OrdinalIgnoreCase)))
+                await _commands.ExecuteAsync("Доступ в интернет", [$"no ip route default {route.Target} {route.Description}"], 1, cancellationToken);
         foreach (var command in CommandBuilder.ConfigureInternet(options))
         {
             try { await _commands.ExecuteAsync("Доступ в интернет", [command], 1, cancellationToken); }

@@ -162,7 +162,7 @@ public sealed class ProvisioningExecutor
                                 _log.Write("DNS провайдера", "Временно разрешён до получения DHCP lease", $"Интерфейс: {providerDnsTarget}. Запрет будет применён после завершения всего плана.");
                             }
 
-                            var internetResult = await new InternetAccessService(_commands).ApplyAsync(plan.Options.Internet, cancellationToken);
+                            var internetResult = await new InternetAccessService(_commands).ApplyAsync(plan.Options.Internet, state, cancellationToken);
                             var internetWarnings = new List<string>(internetResult.Warnings);
                             if (plan.Options.Internet.VerifyAfterApply)
                             {

@@ -41,6 +41,7 @@ public sealed class RouterDiscoveryService
         var lines = await ReadRunningConfigAsync(info, requireDetails, cancellationToken);
         info.RunningConfig = string.Join("\n", lines);
         ApplyRunningConfig(info, lines);
+        await TryReadAsync(info, "show/ip/route", s => ReadDefaultRoutes(info, s), cancellationToken);
         return info;
     }
 
@@ -96,6 +97,7 @@ public sealed class RouterDiscoveryService
                 Description = Str(e, "description"),
                 Address = Str(e, "address"),
                 Mask = Str(e, "mask"),
+                Mtu = Int(Str(e, "mtu")),
                 IsUp = Str(e, "state") == "up" || Str(e, "connected") == "yes"
             };
             if (detail.Id.Length == 0) continue;
@@ -106,6 +108,18 @@ public sealed class RouterDiscoveryService
             if (detail.Address == host || info.Lan.InterfaceId.Length == 0 && roles.Contains("lan"))
                 info.Lan = new LanInfo { InterfaceId = detail.Id, IpAddress = detail.Address, Mask = detail.Mask };
         }
+    }
+
+    /// <summary>
+    /// Gateways from the routing table: each interface's default route, and the router's first one.
+    /// </summary>
+    private static void ReadDefaultRoutes(RouterInfo info, JsonElement root)
+    {
+        var defaults = root.EnumerateArray().Where(r => Str(r, "destination") == "0.0.0.0/0").ToList();
+        string Via(string id) => defaults.Where(r => Str(r, "interface").Equals(id, StringComparison.OrdinalIgnoreCase)).Select(r => Str(r, "gateway")).FirstOrDefault() ?? string.Empty;
+        foreach (var detail in info.InterfaceDetails) detail.Gateway = Via(detail.Id);
+        foreach (var connection in info.InternetConnections) connection.Gateway = Via(connection.InterfaceId);
+        info.DefaultGateway = defaults.Select(r => Str(r, "gateway")).FirstOrDefault() ?? string.Empty;
     }
 
     /// <summary>
@@ -145,7 +159,6 @@ public sealed class RouterDiscoveryService
             else if (line.StartsWith("system clock timezone ")) ts.TimeZone = w[3];
         }
 
-        info.DefaultGateway = info.Routes.FirstOrDefault(r => Util.IsDefaultRoute(r.Network, r.Mask) && Util.IsValidIpv4(r.Target))?.Target ?? string.Empty;
         foreach (var pair in blocks)
         {
             var head = pair.Key.Split(' ', StringSplitOptions.RemoveEmptyEntries);
@@ -198,10 +211,9 @@ public sealed class RouterDiscoveryService
             DhcpHostname = Setting("ip dhcp client hostname"),
             Ipv6Mode = settings.Contains("ipv6 address auto") ? InternetIpv6Mode.Automatic : InternetIpv6Mode.Disabled,
             MacAddress = Setting("mac address"), Mtu = Int(Setting("ip mtu")),
+            PhysicalMtu = info.InterfaceDetails.FirstOrDefault(x => x.Id.Equals(physical, StringComparison.OrdinalIgnoreCase))?.Mtu ?? 0,
             Address = mode == InternetConnectionMode.Static ? parts[0] : detail.Address,
             Mask = mode == InternetConnectionMode.Static && parts.Length > 1 ? parts[1] : detail.Mask,
-            Gateway = info.Routes.FirstOrDefault(r => Util.IsDefaultRoute(r.Network, r.Mask) && r.Description == id)?.Target
-                      ?? (Util.IsValidIpv4(info.DefaultGateway) ? info.DefaultGateway : string.Empty),
             Username = Setting("authentication identity"), ServiceName = Unquote(Setting("pppoe service")),
             IsGlobal = isGlobal, IsUp = settings.Contains("up") || detail.IsUp
         });
