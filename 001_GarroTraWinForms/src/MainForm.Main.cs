@@ -645,7 +645,7 @@ public sealed partial class MainForm
                 Enabled = _l2tpEnable.Checked, InterfaceId = _l2tpId.Text.Trim(), Description = Optional(_l2tpDescription), Server = _l2tpServer.Text.Trim(),
                 Username = _l2tpUser.Text.Trim(), Password = _l2tpPassword.Text, Psk = _l2tpPsk.Text, Mtu = (int)_l2tpMtu.Value,
                 UseForInternet = _l2tpInternet.Checked, AutoConnect = _l2tpAutoConnect.Checked, ProvisionOnCentral = _l2tpProvisionCentral.Checked,
-                CentralHost = _wgCentralHost.Text.Trim(), CentralPassword = _wgCentralPassword.Text, CentralSshPort = (int)_wgCentralSshPort.Value,
+                CentralHost = _wgCentralHost.Text.Trim(), CentralUser = _wgCentralUser.Text.Trim(), CentralPassword = _wgCentralPassword.Text, CentralSshPort = (int)_wgCentralSshPort.Value,
                 CentralStaticIp = _l2tpCentralStaticIp.Text.Trim(), CentralCryptoMap = _l2tpCentralCryptoMap.Text.Trim(),
                 CentralLanNetwork = _wgCentralLanNetwork.Text.Trim(), CentralLanMask = _wgCentralLanMask.Text.Trim(),
                 ConfigureManagementRoutes = _l2tpConfigureManagementRoutes.Checked, ConfigureManagementFirewall = _l2tpConfigureManagementFirewall.Checked,
@@ -655,6 +655,9 @@ public sealed partial class MainForm
             {
                 Enabled = _wgEnable.Checked, ClientInterfaceId = _wgClientInterface.Text.Trim(), CentralHost = _wgCentralHost.Text.Trim(), CentralPassword = _wgCentralPassword.Text,
                 CentralSshPort = (int)_wgCentralSshPort.Value, CentralInterface = _wgCentralInterface.Text.Trim(), CentralListenPort = (int)_wgCentralPort.Value,
+                CentralUser = _wgCentralUser.Text.Trim(), CentralFallbackHost = _wgCentralFallback.Text.Trim(), Mtu = (int)_wgMtu.Value, PersistentKeepalive = (int)_wgKeepalive.Value,
+                RemoteConnectionName = _wgRemoteConnectionName.Text.Trim(), CentralPeerName = _wgCentralPeerName.Text.Trim(), CentralRouteName = _wgCentralRouteName.Text.Trim(),
+                TunnelSubnet = _wgCentralSubnet.Text.Trim(), TunnelMask = _wgCentralMask.Text.Trim(), CreateCentralPeer = _wgCreateCentral.Checked,
                 CentralLanNetwork = _wgCentralLanNetwork.Text.Trim(), CentralLanMask = _wgCentralLanMask.Text.Trim(),
                 ConfigureRoutes = _wgConfigureRoutes.Checked, ConfigureFirewall = _wgConfigureFirewall.Checked, AllowPrivateToPrivateRouting = _wgAllowPrivateRouting.Checked,
                 ProvisionAwg2OnVps = _wgAwg2Enable.Checked, Awg2TunnelName = _wgAwg2Name.Text.Trim(), VpsHost = _wgVpsHost.Text.Trim(), VpsSshPort = (int)_wgVpsPort.Value,

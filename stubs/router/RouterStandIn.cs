@@ -103,7 +103,13 @@ public sealed partial class RouterStandIn : IDisposable
 
     internal static bool IsLoopback(string a) => IPAddress.TryParse(a, out var ip) && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && ip.GetAddressBytes()[0] == 127;
     internal static string Md5(string s) => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(s)));
-    internal bool CheckLogin(string user, string password) => user == _o.AdminUser && password == AdminPassword;
+    /// <summary>The admin, or another user with a password and `tag cli` (made by `user … password …`, `user … tag cli`).</summary>
+    internal bool CheckLogin(string user, string password)
+    {
+        lock (_gate)
+            return user == _o.AdminUser ? password == AdminPassword
+                : Block(_config, ["user", user]) is { } u && Line(u, "password", "md5") is [_, _, var md5] && md5 == Md5(password) && u.Children!.Any(c => c.Text == "tag cli");
+    }
 
     List<string> ConfigLines()
     {

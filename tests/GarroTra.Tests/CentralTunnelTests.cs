@@ -1,6 +1,9 @@
+using System.Text.RegularExpressions;
 using GarroTra.Core;
+using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
 using GarroTra.Core.Services;
+using GarroTra.Core.Transport;
 using GarroTra.Stubs.Router;
 
 namespace GarroTra.Tests;
@@ -22,6 +25,17 @@ public class CentralTunnelTests
         });
     }
 
+    /// <summary>Builds and applies the plan as the window does; central backups named in the results are removed.</summary>
+    private static async Task<ProvisioningResult> Apply(RouterStandIn router, RciClient rci, SafeLog log, ProvisioningOptions options)
+    {
+        var state = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
+        var result = await new ProvisioningExecutor(rci, log).ExecuteAsync(new ProvisioningPlanService().Build(state, options, log), "http", router.HttpPort);
+        var backups = result.Steps.SelectMany(x => Regex.Matches(x.Result ?? "", @"backup=(.+?running-config\.txt)").Select(m => m.Groups[1].Value));
+        foreach (var path in backups.Concat([result.TextReportPath, result.JsonReportPath, result.BackupPath])) File.Delete(path);
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        return result;
+    }
+
     [Fact]
     public async Task L2tpClientOnlyAndProvisionedOnCentral()
     {
@@ -29,38 +43,40 @@ public class CentralTunnelTests
         using var router = Harness.StartRouter("Secret123");
         using var log = Harness.Log();
         using var rci = Harness.Client(router, "Secret123");
-        var state = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
-        var service = new CentralL2tpManagementService(rci, log, new CommandExecutionService(rci, log));
 
-        await service.ApplyAsync(new L2tpOptions { Enabled = true, InterfaceId = "L2TP1", Server = central.Address, Username = "branch", Password = "Branch#1", Psk = "Psk#2024" },
-            state, new LanOptions(), null, CancellationToken.None);
-        Assert.Contains($"interface L2TP1\n    peer {central.Address}\n    authentication identity branch", router.RunningConfig);
+        // Client only: the central-only boxes stay ticked, as the window leaves them, with no central LAN.
+        var options = new L2tpOptions { Enabled = true, InterfaceId = "L2TP1", Server = central.Address, Username = "branch", Password = "Branch#1", Psk = "Psk#2024",
+            ConfigureManagementRoutes = true, ConfigureManagementFirewall = true, AllowPrivateToPrivateRouting = true };
+        await Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
+        Assert.Contains($"interface L2TP1\n    peer {central.Address}\n    authentication identity branch", router.SavedConfig);
+        Assert.DoesNotContain("ip route", router.SavedConfig);
 
-        var options = new L2tpOptions
+        options = new L2tpOptions
         {
-            Enabled = true, InterfaceId = "L2TP0", ProvisionOnCentral = true, CentralHost = central.Address, CentralPassword = CentralPassword,
+            Enabled = true, InterfaceId = "L2TP0", Password = "Branch#2", ProvisionOnCentral = true, CentralHost = central.Address, CentralPassword = CentralPassword,
             CentralSshPort = central.SshPort, CentralLanNetwork = Lan(central), CentralLanMask = "255.255.255.0",
             ConfigureManagementRoutes = true, ConfigureManagementFirewall = true, AllowPrivateToPrivateRouting = true
         };
-        var result = await service.ApplyAsync(options, state, new LanOptions(), null, CancellationToken.None);
-        try
-        {
-            Assert.True(result.CentralUserCreated);
-            Assert.Equal(("172.16.2.2", "kqi-quatano-test", "CentralPsk2024"), (result.ClientTunnelIp, options.Username, options.Psk));
-            Assert.Contains("crypto map VirtualIPServer", File.ReadAllText(result.CentralBackupPath));
-            foreach (var line in new[] { "user kqi-quatano-test", "    tag vpn", "    l2tp-server static-ip kqi-quatano-test 172.16.2.2", $"ip route {Lan(router)} 255.255.255.0 172.16.2.2 auto" })
-                Assert.Contains(line, central.SavedConfig);
-            Assert.DoesNotContain("isolate-private", central.RunningConfig);
-            Assert.Contains("crypto ike key VirtualIPServer CentralPsk2024 any", central.RunningConfig);
-            var after = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
-            var l2tp = Assert.Single(after.L2tpInterfaces, x => x.Id == "L2TP0");
-            Assert.Equal((central.Address, "kqi-quatano-test"), (l2tp.Server, l2tp.Username));
-            Assert.Single(after.Routes, x => x.Network == Lan(central) && x.Target == "L2TP0" && x.Auto);
-            Assert.Contains(after.AclBindings, x => x is { InterfaceId: "L2TP0", Acl: "KQI_L2TP0_IN", Direction: "in" });
-            Assert.True(FirewallService.HasManagedSetInOrder(after.FirewallRules, "KQI_L2TP0_IN"));
-            Assert.DoesNotContain(options.Password, File.ReadAllText(log.FilePath));
-        }
-        finally { File.Delete(result.CentralBackupPath); }
+        await Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
+        Assert.Equal(("kqi-quatano-test", "CentralPsk2024"), (options.Username, options.Psk));
+        foreach (var line in new[] { "user kqi-quatano-test", "    tag vpn", "    l2tp-server static-ip kqi-quatano-test 172.16.2.2", $"ip route {Lan(router)} 255.255.255.0 172.16.2.2 auto" })
+            Assert.Contains(line, central.SavedConfig);
+        Assert.DoesNotContain("isolate-private", central.RunningConfig);
+        Assert.Contains("crypto ike key VirtualIPServer CentralPsk2024 any", central.RunningConfig);
+        var after = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
+        var l2tp = Assert.Single(after.L2tpInterfaces, x => x.Id == "L2TP0");
+        Assert.Equal((central.Address, "kqi-quatano-test"), (l2tp.Server, l2tp.Username));
+        Assert.Single(after.Routes, x => x.Network == Lan(central) && x.Target == "L2TP0" && x.Auto);
+        Assert.Contains(after.AclBindings, x => x is { InterfaceId: "L2TP0", Acl: "KQI_L2TP0_IN", Direction: "in" });
+        Assert.True(FirewallService.HasManagedSetInOrder(after.FirewallRules, "KQI_L2TP0_IN"));
+        Assert.DoesNotContain(options.Password, File.ReadAllText(log.FilePath));
+
+        // The same plan again changes nothing on either router.
+        var (centralBefore, routerBefore) = (central.RunningConfig, router.RunningConfig);
+        await Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
+        Assert.Equal(centralBefore, central.RunningConfig);
+        // The stand-in moves a repeated `up` to the end of its block: lines are compared, not their order.
+        Assert.Equal(routerBefore.Split('\n').Order(), router.RunningConfig.Split('\n').Order());
     }
 
     [Fact]
@@ -88,34 +104,46 @@ public class CentralTunnelTests
         using var router = Harness.StartRouter("Secret123");
         using var log = Harness.Log();
         using var rci = Harness.Client(router, "Secret123");
-        var commands = new CommandExecutionService(rci, log);
-        await commands.ExecuteAsync("test", ["interface Wireguard0"]);
-        var state = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
-
-        var result = await new CentralWireGuardProvisioningService(rci, log, commands).ApplyAsync(new WireGuardManagementOptions
+        using (var centralRci = Harness.Client(central, CentralPassword))
+            await new CommandExecutionService(centralRci, log).ExecuteAsync("test", ["user ops password Ops#2026", "user ops tag cli"]);
+        await new CommandExecutionService(rci, log).ExecuteAsync("test", ["interface Wireguard0"]);
+        var wg = new WireGuardManagementOptions
         {
-            Enabled = true, CentralHost = central.Address, CentralPassword = CentralPassword, CentralSshPort = central.SshPort,
+            Enabled = true, CentralHost = central.Address, CentralUser = "ops", CentralPassword = "Ops#2026", CentralSshPort = central.SshPort,
+            Mtu = 1380, PersistentKeepalive = 30, RemoteConnectionName = "To-HQ", CentralPeerName = "branch-7", CentralRouteName = "branch-7-lan",
+            TunnelSubnet = "10.8.0.0", TunnelMask = "255.255.255.128",
             CentralLanNetwork = Lan(central), CentralLanMask = "255.255.255.0", ConfigureRoutes = true, ConfigureFirewall = true, AllowPrivateToPrivateRouting = true
-        }, state, new LanOptions { Enabled = true, NewIp = "127.99.0.1", NewMask = "255.255.0.0" }, null, CancellationToken.None);
-        try
-        {
-            // Wireguard0 is taken here; 10.8.0.1 is the server's and 10.8.0.2 the existing peer's.
-            Assert.Equal(("Wireguard1", "Wireguard0", "10.8.0.3", $"{central.Address}:51820"), (result.ClientInterface, result.CentralInterface, result.ClientTunnelIp, result.CentralEndpoint));
-            Assert.True(File.Exists(result.CentralBackupPath));
-            var after = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
-            Assert.StartsWith("KQI management to central", after.InterfaceDetails.Single(x => x.Id == "Wireguard1").Description);
-            Assert.Single(after.Routes, x => x.Network == Lan(central) && x.Target == "Wireguard1" && x.Auto);
-            Assert.Contains(after.AclBindings, x => x is { InterfaceId: "Wireguard1", Acl: "KQI_Wireguard1_IN", Direction: "in" });
-            Assert.True(FirewallService.HasManagedSetInOrder(after.FirewallRules, "KQI_Wireguard1_IN"));
-            foreach (var line in new[] { "    ip address 10.8.0.3 255.255.255.0", $"        endpoint {central.Address}:51820", "        allow-ips 10.8.0.0 255.255.255.0", $"        allow-ips {Lan(central)} 255.255.255.0" })
-                Assert.Contains(line, router.RunningConfig);
-            Assert.DoesNotContain("isolate-private", router.RunningConfig);
-            var clientKey = System.Text.RegularExpressions.Regex.Match(await rci.GetAsync("show/interface/Wireguard1"), "\"public-key\":\"([^\"]+)\"").Groups[1].Value;
-            Assert.Contains($"    wireguard peer {clientKey} !KQI-Quatano-Test\n        allow-ips 10.8.0.3 255.255.255.255\n        allow-ips 127.99.0.0 255.255.0.0", central.SavedConfig);
-            Assert.Contains("ip route 127.99.0.0 255.255.0.0 Wireguard0 auto", central.SavedConfig);
-            Assert.DoesNotContain("isolate-private", central.SavedConfig);
-        }
-        finally { File.Delete(result.CentralBackupPath); }
+        };
+        await Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
+
+        // Wireguard0 is taken here; 10.8.0.1 is the server's and 10.8.0.2 the existing peer's.
+        var after = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
+        Assert.Equal($"To-HQ KQI management to central {central.Address}", after.InterfaceDetails.Single(x => x.Id == "Wireguard1").Description);
+        Assert.Single(after.Routes, x => x.Network == Lan(central) && x.Target == "Wireguard1" && x.Auto);
+        Assert.Contains(after.AclBindings, x => x is { InterfaceId: "Wireguard1", Acl: "KQI_Wireguard1_IN", Direction: "in" });
+        Assert.True(FirewallService.HasManagedSetInOrder(after.FirewallRules, "KQI_Wireguard1_IN"));
+        foreach (var line in new[] { "    ip address 10.8.0.3 255.255.255.128", "    ip mtu 1380", $"        endpoint {central.Address}:51820", "        keepalive-interval 30",
+                     "        allow-ips 10.8.0.0 255.255.255.128", $"        allow-ips {Lan(central)} 255.255.255.0" })
+            Assert.Contains(line, router.SavedConfig);
+        Assert.DoesNotContain("isolate-private", router.RunningConfig);
+        var clientKey = Regex.Match(await rci.GetAsync("show/interface/Wireguard1"), "\"public-key\":\"([^\"]+)\"").Groups[1].Value;
+        Assert.Contains($"    wireguard peer {clientKey} !branch-7\n        allow-ips 10.8.0.3 255.255.255.255\n        allow-ips {Lan(router)} 255.255.255.0", central.SavedConfig);
+        Assert.Contains($"ip route {Lan(router)} 255.255.255.0 Wireguard0 auto !branch-7-lan", central.SavedConfig);
+        Assert.DoesNotContain("isolate-private", central.SavedConfig);
+
+        // The same plan again: the tunnel, its peer and its routes are reused, nothing is added.
+        var (centralBefore, routerBefore) = (central.RunningConfig, router.RunningConfig);
+        await Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
+        Assert.Equal(centralBefore, central.RunningConfig);
+        Assert.Equal(routerBefore, router.RunningConfig);
+
+        // Without «create peer», through the fallback address: only this router changes.
+        var closed = Harness.NewAddress();
+        wg.ClientInterfaceId = "Wireguard5";
+        (wg.CreateCentralPeer, wg.CentralHost, wg.CentralFallbackHost) = (false, closed, central.Address);
+        await Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
+        Assert.Equal(centralBefore, central.RunningConfig);
+        Assert.Contains($"        endpoint {central.Address}:51820", router.SavedConfig.Split("interface Wireguard5")[1]);
     }
 
     [Fact]

@@ -76,6 +76,7 @@ public sealed class L2tpOptions
     public bool AutoConnect { get; set; } = true;
     public bool ProvisionOnCentral { get; set; }
     public string CentralHost { get; set; } = string.Empty;
+    public string CentralUser { get; set; } = "admin";
     public string CentralPassword { get; set; } = string.Empty;
     public int CentralSshPort { get; set; } = 22;
     /// <summary>Empty: the first address of the server's virtual-ip range that no static binding holds.</summary>
@@ -92,12 +93,27 @@ public sealed class WireGuardManagementOptions
 {
     public bool Enabled { get; set; }
     public string ClientInterfaceId { get; set; } = "auto";
+    /// <summary>Shown before the management marker in the client interface's description.</summary>
+    public string RemoteConnectionName { get; set; } = string.Empty;
+    /// <summary>Empty: KQI-&lt;device name&gt;.</summary>
+    public string CentralPeerName { get; set; } = string.Empty;
+    public string CentralRouteName { get; set; } = string.Empty;
+    public int Mtu { get; set; } = 1420;
+    public int PersistentKeepalive { get; set; } = 25;
     public string CentralHost { get; set; } = string.Empty;
+    /// <summary>Tried when CentralHost can't be reached over SSH.</summary>
+    public string CentralFallbackHost { get; set; } = string.Empty;
+    public string CentralUser { get; set; } = "admin";
     public string CentralPassword { get; set; } = string.Empty;
     public int CentralSshPort { get; set; } = 22;
     /// <summary>Empty: the central WireGuard interface whose listen port is CentralListenPort.</summary>
     public string CentralInterface { get; set; } = string.Empty;
     public int CentralListenPort { get; set; } = 51820;
+    /// <summary>"auto": the subnet of the central interface's address.</summary>
+    public string TunnelSubnet { get; set; } = "auto";
+    public string TunnelMask { get; set; } = string.Empty;
+    /// <summary>Off: only this router's side; the central router is read, not changed.</summary>
+    public bool CreateCentralPeer { get; set; } = true;
     public string CentralLanNetwork { get; set; } = string.Empty;
     public string CentralLanMask { get; set; } = string.Empty;
     public bool ConfigureRoutes { get; set; }

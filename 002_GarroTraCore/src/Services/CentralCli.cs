@@ -8,7 +8,7 @@ namespace GarroTra.Core.Services;
 
 /// <summary>
 /// What both management-tunnel services share: the central Quatano's NDM command line over SSH
-/// (user admin), its backup, and the undo lines of new objects, run newest first when a later part
+/// (the user from the tunnel page), its backup, and the undo lines of new objects, run newest first when a later part
 /// fails.
 /// </summary>
 internal sealed class CentralCli : IDisposable
@@ -19,6 +19,9 @@ internal sealed class CentralCli : IDisposable
     public List<string> Undo { get; } = [];
 
     private CentralCli(NdmSsh ssh, SafeLog log, string stage) { _ssh = ssh; _log = log; _stage = stage; }
+
+    /// <summary>The address the SSH session reached.</summary>
+    public string Host => _ssh.Host;
 
     public static void Validate(string host, string password, int port)
     {
@@ -33,9 +36,9 @@ internal sealed class CentralCli : IDisposable
             throw new ArgumentException("LAN центрального Quatano: укажите адрес сети и маску, например 192.168.1.0 и 255.255.255.0.");
     }
 
-    public static async Task<CentralCli> ConnectAsync(string host, string password, int port, SafeLog log, string stage, CancellationToken ct)
+    public static async Task<CentralCli> ConnectAsync(string host, string user, string password, int port, SafeLog log, string stage, CancellationToken ct)
     {
-        var ssh = new NdmSsh(host.Trim(), "admin", password, port, 20);
+        var ssh = new NdmSsh(host.Trim(), user.Trim(), password, port, 20);
         try { await Task.Run(ssh.Connect, ct); }
         catch (Exception ex)
         {

@@ -26,12 +26,11 @@ public sealed class CentralL2tpManagementService
         _commands = commands;
     }
 
-    /// <summary>The central part and the management routes; the client interface is checked by L2tpIpsecService.</summary>
+    /// <summary>The central part and its management routes; the client interface is checked by L2tpIpsecService.</summary>
     public static void Validate(L2tpOptions options)
     {
-        if (!options.Enabled) return;
+        if (!options.Enabled || !options.ProvisionOnCentral) return;
         if (options.ConfigureManagementRoutes) CentralCli.ValidateLan(options.CentralLanNetwork, options.CentralLanMask);
-        if (!options.ProvisionOnCentral) return;
         CentralCli.Validate(options.CentralHost, options.CentralPassword, options.CentralSshPort);
         if (options.CentralStaticIp.Length > 0 && !Util.IsValidIpv4(options.CentralStaticIp))
             throw new ArgumentException("Статический адрес L2TP на центральном Quatano должен быть IPv4-адресом либо пустым.");
@@ -56,19 +55,19 @@ public sealed class CentralL2tpManagementService
             if (o.ProvisionOnCentral)
             {
                 progress?.Invoke("L2TP/IPsec: подключаюсь к центральному Quatano " + o.CentralHost + "…");
-                central = await CentralCli.ConnectAsync(o.CentralHost, o.CentralPassword, o.CentralSshPort, _log, Stage, ct);
+                central = await CentralCli.ConnectAsync(o.CentralHost, o.CentralUser, o.CentralPassword, o.CentralSshPort, _log, Stage, ct);
                 await ProvisionCentralAsync(central, o, state, lan, result, progress, ct);
             }
             progress?.Invoke("L2TP/IPsec: настраиваю " + o.InterfaceId + "…");
             await _commands.ExecuteAsync(Stage, CommandBuilder.ConfigureL2tp(o), 1, ct);
-            if (o.ConfigureManagementRoutes)
+            if (o.ProvisionOnCentral && o.ConfigureManagementRoutes)
             {
                 undo.Add(CommandBuilder.DeleteRoute(o.CentralLanNetwork, o.CentralLanMask, o.InterfaceId));
                 await _commands.ExecuteAsync(Stage, [CommandBuilder.AddRoute(o.CentralLanNetwork, o.CentralLanMask, o.InterfaceId, false)], 1, ct);
                 result.RemoteLanNetwork = o.CentralLanNetwork;
                 result.RemoteLanMask = o.CentralLanMask;
             }
-            if (o.ConfigureManagementFirewall) await CentralCli.ApplyFirewallAsync(_rci, _commands, state, o.InterfaceId, undo, ct);
+            if (o.ProvisionOnCentral && o.ConfigureManagementFirewall) await CentralCli.ApplyFirewallAsync(_rci, _commands, state, o.InterfaceId, undo, ct);
             return result;
         }
         catch
@@ -111,7 +110,9 @@ public sealed class CentralL2tpManagementService
 
         var range = Regex.Match(string.Join("\n", server), @"(?m)^virtual-ip range (\S+) (\S+)");
         var bound = server.Where(x => x.StartsWith("l2tp-server static-ip ", StringComparison.Ordinal)).Select(x => x.Split(' ').Last());
+        var own = server.FirstOrDefault(x => x.StartsWith($"l2tp-server static-ip {o.Username} ", StringComparison.Ordinal))?.Split(' ').Last();
         result.ClientTunnelIp = o.CentralStaticIp.Length > 0 ? o.CentralStaticIp.Trim()
+            : own is not null ? own
             : range.Success ? FreeInRange(range.Groups[1].Value, range.Groups[2].Value, bound)
             : throw new InvalidOperationException($"Сервер {map} не задаёт virtual-ip range: укажите статический адрес вручную.");
 

@@ -8,14 +8,14 @@ namespace GarroTra.Core.Services;
 
 /// <summary>
 /// The management WireGuard tunnel: a client WireguardN here (the router makes its keys when the
-/// interface is created) with a free address of the central WireGuard subnet, this router as a peer
-/// of the central interface, LAN routes on both sides and the firewall here. New objects are removed
-/// when a later part fails.
+/// interface is created; a later run reuses it and its address) with a free address of the central
+/// WireGuard subnet, this router as a peer of the central interface, LAN routes on both sides and the
+/// firewall here. New objects are removed when a later part fails.
 /// </summary>
 public sealed class CentralWireGuardProvisioningService
 {
     private const string Stage = "Управляющий WireGuard";
-    /// <summary>Starts the client interface's description; the executor finds the tunnel by it.</summary>
+    /// <summary>Ends the client interface's description, with the central host; the executor finds the tunnel by it.</summary>
     private const string Marker = "KQI management to central";
     private readonly RciClient _rci;
     private readonly SafeLog _log;
@@ -37,6 +37,8 @@ public sealed class CentralWireGuardProvisioningService
             throw new ArgumentException("Интерфейс центрального Quatano должен иметь вид WireguardN либо быть пустым.");
         if (options.CentralListenPort is < 1 or > 65535) throw new ArgumentException("Некорректный UDP-порт WireGuard центрального Quatano.");
         CentralCli.Validate(options.CentralHost, options.CentralPassword, options.CentralSshPort);
+        if (!IsAuto(options.TunnelSubnet) && (!Util.IsValidIpv4(options.TunnelSubnet) || !Util.IsValidMask(options.TunnelMask)))
+            throw new ArgumentException("WG-подсеть: auto либо адрес сети и маска.");
         if (options.ConfigureRoutes) CentralCli.ValidateLan(options.CentralLanNetwork, options.CentralLanMask);
     }
 
@@ -47,7 +49,7 @@ public sealed class CentralWireGuardProvisioningService
         var result = new CentralWireGuardResult();
         var (lanNetwork, lanMask) = o.ConfigureRoutes ? CentralCli.LocalLan(state, lan) : (string.Empty, string.Empty);
         progress?.Invoke("WireGuard: подключаюсь к центральному Quatano " + o.CentralHost + "…");
-        using var central = await CentralCli.ConnectAsync(o.CentralHost, o.CentralPassword, o.CentralSshPort, _log, Stage, ct);
+        using var central = await ConnectAsync(o, progress, ct);
         var (config, backup) = await central.BackupAsync(ct);
         result.CentralBackupPath = backup;
 
@@ -59,21 +61,24 @@ public sealed class CentralWireGuardProvisioningService
             ?? throw new InvalidOperationException($"На центральном Quatano не найден WireGuard-сервер ({(server.Length > 0 ? server : "UDP-порт " + o.CentralListenPort)})."));
         var address = Regex.Match(block, @"(?m)^ip address (\S+) (\S+)");
         if (!address.Success) throw new InvalidOperationException($"У {server} центрального Quatano нет IPv4-адреса туннельной подсети.");
-        var mask = address.Groups[2].Value;
-        var subnet = Ipv4Network.Network(address.Groups[1].Value, mask);
+        var mask = IsAuto(o.TunnelSubnet) ? address.Groups[2].Value : o.TunnelMask.Trim();
+        var subnet = IsAuto(o.TunnelSubnet) ? Ipv4Network.Network(address.Groups[1].Value, mask) : Ipv4Network.Network(o.TunnelSubnet.Trim(), mask);
         var port = Regex.Match(block, @"(?m)^wireguard listen-port (\d+)") is { Success: true } p ? p.Groups[1].Value : o.CentralListenPort.ToString();
         var used = new HashSet<string>(Regex.Matches(block, @"\d+\.\d+\.\d+\.\d+").Cast<Match>().Select(m => m.Value));
         result.CentralInterface = server;
         result.CentralTunnelIp = address.Groups[1].Value;
-        result.CentralEndpoint = o.CentralHost.Trim() + ":" + port;
-        result.ClientTunnelIp = Ipv4Network.UsableHosts(subnet, mask, 65534).FirstOrDefault(x => !used.Contains(x))
+        result.CentralEndpoint = central.Host + ":" + port;
+        // "auto" reuses this central host's tunnel from an earlier run, with its address.
+        var id = o.ClientInterfaceId.Equals("auto", StringComparison.OrdinalIgnoreCase)
+            ? ProvisioningExecutor.FindManagedWireGuardInterface(state, "auto", o.CentralHost) is { Length: > 0 } managed ? managed
+            : Enumerable.Range(0, 100).Select(n => "Wireguard" + n).First(x => !state.Interfaces.Contains(x, StringComparer.OrdinalIgnoreCase))
+            : o.ClientInterfaceId;
+        var current = state.InterfaceDetails.FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase))?.Address ?? string.Empty;
+        result.ClientTunnelIp = Util.IsValidIpv4(current) && Ipv4Network.Network(current, mask) == subnet ? current
+            : Ipv4Network.UsableHosts(subnet, mask, 65534).FirstOrDefault(x => !used.Contains(x))
                                 ?? throw new InvalidOperationException($"В подсети {subnet} {mask} центрального WireGuard нет свободного адреса.");
         var centralKey = PublicKey(await central.RunAsync("show interface " + server, ct, 2000))
                          ?? throw new InvalidOperationException($"Центральный Quatano не показал открытый ключ {server}.");
-
-        var id = o.ClientInterfaceId.Equals("auto", StringComparison.OrdinalIgnoreCase)
-            ? Enumerable.Range(0, 100).Select(n => "Wireguard" + n).First(x => !state.Interfaces.Contains(x, StringComparer.OrdinalIgnoreCase))
-            : o.ClientInterfaceId;
         result.ClientInterface = id;
         var undo = new List<string>();
         if (!state.Interfaces.Contains(id, StringComparer.OrdinalIgnoreCase)) undo.Add("no interface " + id);
@@ -84,10 +89,11 @@ public sealed class CentralWireGuardProvisioningService
             var commands = new List<string>
             {
                 CommandBuilder.EnsureInterface(id),
-                CommandBuilder.SetInterfaceDescription(id, Marker + " " + o.CentralHost.Trim()),
+                CommandBuilder.SetInterfaceDescription(id, (o.RemoteConnectionName.Trim() + " " + Marker + " " + o.CentralHost.Trim()).TrimStart()),
                 $"interface {id} ip address {result.ClientTunnelIp} {mask}",
+                $"interface {id} ip mtu {o.Mtu}",
                 $"{peer} endpoint {result.CentralEndpoint}",
-                $"{peer} keepalive-interval 25",
+                $"{peer} keepalive-interval {o.PersistentKeepalive}",
                 $"{peer} allow-ips {subnet} {mask}"
             };
             if (o.ConfigureRoutes) commands.Add($"{peer} allow-ips {o.CentralLanNetwork} {o.CentralLanMask}");
@@ -96,20 +102,25 @@ public sealed class CentralWireGuardProvisioningService
             var clientKey = PublicKey(await _rci.GetAsync("show/interface/" + id, ct))
                             ?? throw new InvalidOperationException($"Роутер не показал открытый ключ {id}.");
 
-            progress?.Invoke($"WireGuard: peer на {server} центрального Quatano…");
-            result.CentralPeerName = "KQI-" + Regex.Replace(state.DeviceName.Length > 0 ? state.DeviceName : state.Model, "[^A-Za-z0-9-]+", "-");
-            var centralPeer = $"interface {server} wireguard peer {clientKey}";
-            central.Undo.Add($"interface {server} no wireguard peer {clientKey}");
-            await central.RunAsync($"{centralPeer} !{result.CentralPeerName}", ct);
-            await central.RunAsync($"{centralPeer} allow-ips {result.ClientTunnelIp} 255.255.255.255", ct);
-            if (o.ConfigureRoutes)
+            if (o.CreateCentralPeer)
             {
-                await central.RunAsync($"{centralPeer} allow-ips {lanNetwork} {lanMask}", ct);
-                central.Undo.Add(CommandBuilder.DeleteRoute(lanNetwork, lanMask, server));
-                await central.RunAsync(CommandBuilder.AddRoute(lanNetwork, lanMask, server, false), ct);
-                if (o.AllowPrivateToPrivateRouting) await central.RunAsync("no isolate-private", ct);
+                progress?.Invoke($"WireGuard: peer на {server} центрального Quatano…");
+                result.CentralPeerName = "KQI-" + Regex.Replace(state.DeviceName.Length > 0 ? state.DeviceName : state.Model, "[^A-Za-z0-9-]+", "-");
+                if (o.CentralPeerName.Trim().Length > 0) result.CentralPeerName = Regex.Replace(o.CentralPeerName.Trim(), @"[\s!]+", "-");
+                var centralPeer = $"interface {server} wireguard peer {clientKey}";
+                // A later run updates this router's peer (same key) in place; only a new one is undone.
+                if (!block.Contains(clientKey)) central.Undo.Add($"interface {server} no wireguard peer {clientKey}");
+                await central.RunAsync($"{centralPeer} !{result.CentralPeerName}", ct);
+                await central.RunAsync($"{centralPeer} allow-ips {result.ClientTunnelIp} 255.255.255.255", ct);
+                if (o.ConfigureRoutes)
+                {
+                    await central.RunAsync($"{centralPeer} allow-ips {lanNetwork} {lanMask}", ct);
+                    central.Undo.Add(CommandBuilder.DeleteRoute(lanNetwork, lanMask, server));
+                    await central.RunAsync(CommandBuilder.AddRoute(lanNetwork, lanMask, server, false, o.CentralRouteName), ct);
+                    if (o.AllowPrivateToPrivateRouting) await central.RunAsync("no isolate-private", ct);
+                }
+                await central.RunAsync(CommandBuilder.Save, ct);
             }
-            await central.RunAsync(CommandBuilder.Save, ct);
 
             if (o.ConfigureRoutes)
             {
@@ -130,6 +141,19 @@ public sealed class CentralWireGuardProvisioningService
             throw;
         }
     }
+
+    /// <summary>The central address, else the fallback address when one is given.</summary>
+    private async Task<CentralCli> ConnectAsync(WireGuardManagementOptions o, Action<string>? progress, CancellationToken ct)
+    {
+        try { return await CentralCli.ConnectAsync(o.CentralHost, o.CentralUser, o.CentralPassword, o.CentralSshPort, _log, Stage, ct); }
+        catch (InvalidOperationException) when (o.CentralFallbackHost.Trim().Length > 0)
+        {
+            progress?.Invoke("WireGuard: подключаюсь к резервному адресу " + o.CentralFallbackHost + "…");
+            return await CentralCli.ConnectAsync(o.CentralFallbackHost, o.CentralUser, o.CentralPassword, o.CentralSshPort, _log, Stage, ct);
+        }
+    }
+
+    private static bool IsAuto(string subnet) => subnet.Trim().Length == 0 || subnet.Trim().Equals("auto", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>The public key from show-interface output, as JSON or as CLI text.</summary>
     private static string? PublicKey(string text) =>

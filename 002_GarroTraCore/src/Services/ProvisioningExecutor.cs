@@ -1042,11 +1042,12 @@ public sealed class ProvisioningExecutor
 
     /// <summary>
     /// A named interface must exist in the state, or the result is empty. For "auto" or blank, it
-    /// first looks for an interface whose description holds the KQI management marker, then
-    /// searches running-config for a Wireguard block with that description.
+    /// first looks for an interface whose description holds the KQI management marker for this
+    /// central host, then searches running-config for a Wireguard block with that description.
     /// </summary>
-    private static string FindManagedWireGuardInterface(RouterInfo state, string requested)
+    internal static string FindManagedWireGuardInterface(RouterInfo state, string requested, string centralHost)
     {
+        var marker = "KQI management to central " + centralHost.Trim();
         if (!string.IsNullOrWhiteSpace(requested) && !requested.Equals("auto", StringComparison.OrdinalIgnoreCase))
         {
             return state.Interfaces.Concat(state.InterfaceDetails.Select(x => x.Id))
@@ -1054,7 +1055,7 @@ public sealed class ProvisioningExecutor
         }
 
         var detail = state.InterfaceDetails.FirstOrDefault(x =>
-            (x.Description ?? string.Empty).Contains("KQI management to central", StringComparison.OrdinalIgnoreCase));
+            (x.Description ?? string.Empty).Contains(marker, StringComparison.OrdinalIgnoreCase));
         if (detail is not null)
         {
             return detail.Id;
@@ -1062,7 +1063,7 @@ public sealed class ProvisioningExecutor
 
         var match = Regex.Match(
             state.RunningConfig ?? string.Empty,
-            @"(?ims)^interface\s+(Wireguard\d+)\s*$.*?^\s*description\s+.*KQI management to central.*?(?=^interface\s+\S+\s*$|\z)");
+            @"(?ims)^interface\s+(Wireguard\d+)\s*$.*?^\s*description\s+.*" + Regex.Escape(marker) + @".*?(?=^interface\s+\S+\s*$|\z)");
         return match.Success ? match.Groups[1].Value : string.Empty;
     }
 
@@ -1135,7 +1136,7 @@ public sealed class ProvisioningExecutor
             {
                 throw new InvalidOperationException("Управляющий L2TP создан, но активное соединение не подтверждено.");
             }
-            if (plan.Options.L2tp.ConfigureManagementRoutes)
+            if (plan.Options.L2tp.ProvisionOnCentral && plan.Options.L2tp.ConfigureManagementRoutes)
             {
                 var count = state.Routes.Count(x => x.Network == plan.Options.L2tp.CentralLanNetwork
                                                     && x.Mask == plan.Options.L2tp.CentralLanMask
@@ -1149,7 +1150,7 @@ public sealed class ProvisioningExecutor
                 }
             }
 
-            if (plan.Options.L2tp.ConfigureManagementFirewall)
+            if (plan.Options.L2tp.ProvisionOnCentral && plan.Options.L2tp.ConfigureManagementFirewall)
             {
                 VerifyManagedAcl(state, plan.Options.L2tp.InterfaceId);
             }
@@ -1157,7 +1158,7 @@ public sealed class ProvisioningExecutor
 
         if (!failedStepIds.Contains("management-tunnel") && plan.Options.WireGuardManagement.Enabled)
         {
-            var wgInterface = FindManagedWireGuardInterface(state, plan.Options.WireGuardManagement.ClientInterfaceId);
+            var wgInterface = FindManagedWireGuardInterface(state, plan.Options.WireGuardManagement.ClientInterfaceId, plan.Options.WireGuardManagement.CentralHost);
             if (string.IsNullOrWhiteSpace(wgInterface))
             {
                 throw new InvalidOperationException("После применения не найден управляющий WireGuard-интерфейс KQI.");
