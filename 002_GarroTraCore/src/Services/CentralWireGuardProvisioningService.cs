@@ -61,8 +61,8 @@ public sealed class CentralWireGuardProvisioningService
             ?? throw new InvalidOperationException($"На центральном Quatano не найден WireGuard-сервер ({(server.Length > 0 ? server : "UDP-порт " + o.CentralListenPort)})."));
         var address = Regex.Match(block, @"(?m)^ip address (\S+) (\S+)");
         if (!address.Success) throw new InvalidOperationException($"У {server} центрального Quatano нет IPv4-адреса туннельной подсети.");
-        var mask = IsAuto(o.TunnelSubnet) ? address.Groups[2].Value : o.TunnelMask.Trim();
-        var subnet = IsAuto(o.TunnelSubnet) ? Ipv4Network.Network(address.Groups[1].Value, mask) : Ipv4Network.Network(o.TunnelSubnet.Trim(), mask);
+        var (network, mask) = IsAuto(o.TunnelSubnet) ? (address.Groups[1].Value, address.Groups[2].Value) : (o.TunnelSubnet.Trim(), o.TunnelMask.Trim());
+        var subnet = Ipv4Network.Network(network, mask);
         var port = Regex.Match(block, @"(?m)^wireguard listen-port (\d+)") is { Success: true } p ? p.Groups[1].Value : o.CentralListenPort.ToString();
         var used = new HashSet<string>(Regex.Matches(block, @"\d+\.\d+\.\d+\.\d+").Cast<Match>().Select(m => m.Value));
         result.CentralInterface = server;
