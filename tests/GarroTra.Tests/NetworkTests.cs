@@ -51,24 +51,30 @@ public class NetworkTests
     }
 
     [Fact]
-    public async Task ImportsBatRoutesOntoTargetAndAddsOneL2tpRouteOnce()
+    public async Task ImportsBatRoutesOntoTargetWithTheSingleRouteBesideThemInOnePlan()
     {
         using var s = new Session();
-        await s.Commands.ExecuteAsync("test", ["ip route 10.0.0.0 255.0.0.0 GigabitEthernet1 auto reject", "ip route 192.0.2.0 255.255.255.0 GigabitEthernet1 auto"]);
+        await s.Commands.ExecuteAsync("test", ["interface L2TP0", "ip route 10.0.0.0 255.0.0.0 L2TP0 auto reject", "ip route 192.0.2.0 255.255.255.0 L2TP0 auto"]);
         var file = Path.Combine(Harness.TempFolder(), "routes.bat");
         File.WriteAllLines(file, ["@echo off", "route add 10.0.0.0 mask 255.0.0.0 192.168.1.1", "route -p add 172.16.0.0 mask 255.240.0.0 192.168.1.1 metric 5"]);
-        var options = new RouteImportOptions { Enabled = true, SourceFile = file, TargetInterface = "GigabitEthernet1", DeleteOldOnTarget = true, BatchSize = 2 };
+        var options = new ProvisioningOptions
+        {
+            Routes = new() { Enabled = true, SourceFile = file, TargetInterface = "L2TP0", DeleteOldOnTarget = true, BatchSize = 2 },
+            L2tpRoute = new() { Enabled = true, Network = "198.51.100.0", Mask = "255.255.255.0", L2tpInterface = "L2TP0", Description = "branch net" },
+        };
 
-        await new RouteImportService(s.Commands).ApplyAsync(options, await s.ReadAsync(), None);
+        // The single route on the import's target counts as planned; a second run's import deletes it and its step adds it back once.
+        for (var run = 0; run < 2; run++)
+        {
+            var plan = new ProvisioningPlanService().Build(await s.ReadAsync(), options, s.Log);
+            var result = await new ProvisioningExecutor(s.Rci, s.Log).ExecuteAsync(plan, "http", s.Router.HttpPort);
+            foreach (var path in new[] { result.TextReportPath, result.JsonReportPath, result.BackupPath }) File.Delete(path);
+            Assert.True(result.Success, string.Join("\n", result.Errors));
+        }
 
-        var routes = (await s.ReadAsync()).Routes.Where(x => x.Target == "GigabitEthernet1").Select(x => $"{x.Network} {x.Mask} {x.Auto} {x.Reject}");
-        Assert.Equal(["10.0.0.0 255.0.0.0 True False", "172.16.0.0 255.240.0.0 True False"], routes.Order());
-
-        var single = new L2tpRouteOptions { Enabled = true, Network = "198.51.100.0", Mask = "255.255.255.0", L2tpInterface = "L2TP0" };
-        var routeService = new RouteImportService(s.Commands);
-        await routeService.ApplySingleAsync(single, await s.ReadAsync(), None);
-        await routeService.ApplySingleAsync(single, await s.ReadAsync(), None);
-        Assert.Single((await s.ReadAsync()).Routes, x => x.Network == "198.51.100.0" && x.Target == "L2TP0" && x.Auto);
+        var routes = (await s.ReadAsync()).Routes.Where(x => x.Target == "L2TP0").Select(x => $"{x.Network} {x.Mask} {x.Auto} {x.Reject}");
+        Assert.Equal(["10.0.0.0 255.0.0.0 True False", "172.16.0.0 255.240.0.0 True False", "198.51.100.0 255.255.255.0 True False"], routes.Order());
+        Assert.Contains("ip route 198.51.100.0 255.255.255.0 L2TP0 auto !branch net", s.Router.SavedConfig);
     }
 
     [Fact]

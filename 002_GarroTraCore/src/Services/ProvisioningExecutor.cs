@@ -273,6 +273,8 @@ public sealed class ProvisioningExecutor
                             break;
                         case "routes":
                             await new RouteImportService(_commands).ApplyAsync(plan.Options.Routes, state, cancellationToken);
+                            // Re-read so that the single route's step sees a route the import deleted.
+                            state = await _discovery.ReadAsync(requireDetails: true, cancellationToken);
                             step.Result = "Пакет импорта маршрутов завершён.";
                             break;
                         case "l2tp-route":
@@ -1226,6 +1228,10 @@ public sealed class ProvisioningExecutor
             if (plan.Options.Routes.DeleteOldOnTarget)
             {
                 var desiredKeys = expected.Select(x => x.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                if (plan.Options.L2tpRoute.Enabled && plan.Options.L2tpRoute.L2tpInterface.Equals(plan.Options.Routes.TargetInterface, StringComparison.OrdinalIgnoreCase))
+                {
+                    desiredKeys.Add(plan.Options.L2tpRoute.Network + "|" + plan.Options.L2tpRoute.Mask);
+                }
                 var extra = targetRoutes
                     .Where(x => !Util.IsDefaultRoute(x.Network, x.Mask) && !desiredKeys.Contains(x.Network + "|" + x.Mask))
                     .Take(10)
