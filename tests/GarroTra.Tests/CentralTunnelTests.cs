@@ -1,9 +1,7 @@
 using System.Text.RegularExpressions;
 using GarroTra.Core;
-using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
 using GarroTra.Core.Services;
-using GarroTra.Core.Transport;
 using GarroTra.Stubs.Router;
 
 namespace GarroTra.Tests;
@@ -25,17 +23,6 @@ public class CentralTunnelTests
         });
     }
 
-    /// <summary>Builds and applies the plan as the window does; central backups named in the results are removed.</summary>
-    private static async Task<ProvisioningResult> Apply(RouterStandIn router, RciClient rci, SafeLog log, ProvisioningOptions options)
-    {
-        var state = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
-        var result = await new ProvisioningExecutor(rci, log).ExecuteAsync(new ProvisioningPlanService().Build(state, options, log), "http", router.HttpPort);
-        var backups = result.Steps.SelectMany(x => Regex.Matches(x.Result ?? "", @"backup=(.+?running-config\.txt)").Select(m => m.Groups[1].Value));
-        foreach (var path in backups.Concat([result.TextReportPath, result.JsonReportPath, result.BackupPath])) File.Delete(path);
-        Assert.True(result.Success, string.Join("\n", result.Errors));
-        return result;
-    }
-
     [Fact]
     public async Task L2tpClientOnlyAndProvisionedOnCentral()
     {
@@ -47,7 +34,7 @@ public class CentralTunnelTests
         // Client only: the central-only boxes stay ticked, as the window leaves them, with no central LAN.
         var options = new L2tpOptions { Enabled = true, InterfaceId = "L2TP1", Server = central.Address, Username = "branch", Password = "Branch#1", Psk = "Psk#2024",
             ConfigureManagementRoutes = true, ConfigureManagementFirewall = true, AllowPrivateToPrivateRouting = true };
-        await Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
+        await Harness.Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
         Assert.Contains($"interface L2TP1\n    peer {central.Address}\n    authentication identity branch", router.SavedConfig);
         Assert.DoesNotContain("ip route", router.SavedConfig);
 
@@ -57,7 +44,7 @@ public class CentralTunnelTests
             CentralSshPort = central.SshPort, CentralLanNetwork = Lan(central), CentralLanMask = "255.255.255.0",
             ConfigureManagementRoutes = true, ConfigureManagementFirewall = true, AllowPrivateToPrivateRouting = true
         };
-        await Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
+        await Harness.Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
         Assert.Equal(("kqi-quatano-test", "CentralPsk2024"), (options.Username, options.Psk));
         foreach (var line in new[] { "user kqi-quatano-test", "    tag vpn", "    l2tp-server static-ip kqi-quatano-test 172.16.2.2", $"ip route {Lan(router)} 255.255.255.0 172.16.2.2 auto" })
             Assert.Contains(line, central.SavedConfig);
@@ -73,7 +60,7 @@ public class CentralTunnelTests
 
         // The same plan again changes nothing on either router.
         var (centralBefore, routerBefore) = (central.RunningConfig, router.RunningConfig);
-        await Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
+        await Harness.Apply(router, rci, log, new ProvisioningOptions { L2tp = options });
         Assert.Equal(centralBefore, central.RunningConfig);
         // The stand-in moves a repeated `up` to the end of its block: lines are compared, not their order.
         Assert.Equal(routerBefore.Split('\n').Order(), router.RunningConfig.Split('\n').Order());
@@ -114,7 +101,7 @@ public class CentralTunnelTests
             TunnelSubnet = "10.8.0.0", TunnelMask = "255.255.255.128",
             CentralLanNetwork = Lan(central), CentralLanMask = "255.255.255.0", ConfigureRoutes = true, ConfigureFirewall = true, AllowPrivateToPrivateRouting = true
         };
-        await Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
+        await Harness.Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
 
         // Wireguard0 is taken here; 10.8.0.1 is the server's and 10.8.0.2 the existing peer's.
         var after = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
@@ -133,7 +120,7 @@ public class CentralTunnelTests
 
         // The same plan again: the tunnel, its peer and its routes are reused, nothing is added.
         var (centralBefore, routerBefore) = (central.RunningConfig, router.RunningConfig);
-        await Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
+        await Harness.Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
         Assert.Equal(centralBefore, central.RunningConfig);
         Assert.Equal(routerBefore, router.RunningConfig);
 
@@ -141,7 +128,7 @@ public class CentralTunnelTests
         var closed = Harness.NewAddress();
         wg.ClientInterfaceId = "Wireguard5";
         (wg.CreateCentralPeer, wg.CentralHost, wg.CentralFallbackHost) = (false, closed, central.Address);
-        await Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
+        await Harness.Apply(router, rci, log, new ProvisioningOptions { WireGuardManagement = wg });
         Assert.Equal(centralBefore, central.RunningConfig);
         Assert.Contains($"        endpoint {central.Address}:51820", router.SavedConfig.Split("interface Wireguard5")[1]);
     }

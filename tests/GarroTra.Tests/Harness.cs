@@ -1,6 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using GarroTra.Core.Logging;
+using GarroTra.Core.Models;
+using GarroTra.Core.Services;
 using GarroTra.Core.Transport;
 using GarroTra.Stubs.Router;
 
@@ -49,6 +52,17 @@ internal static class Harness
         new($"http://{router.Address}:{router.HttpPort}", "admin", password, 20);
 
     public static SafeLog Log() => new(Path.Combine(TempFolder(), "test.log"));
+
+    /// <summary>Builds and applies the plan as the window does; central backups named in the results are removed.</summary>
+    public static async Task<ProvisioningResult> Apply(RouterStandIn router, RciClient rci, SafeLog log, ProvisioningOptions options)
+    {
+        var state = await new RouterDiscoveryService(rci).ReadAsync(requireDetails: true);
+        var result = await new ProvisioningExecutor(rci, log).ExecuteAsync(new ProvisioningPlanService().Build(state, options, log), "http", router.HttpPort);
+        var backups = result.Steps.SelectMany(x => Regex.Matches(x.Result ?? "", @"backup=(.+?running-config\.txt)").Select(m => m.Groups[1].Value));
+        foreach (var path in backups.Concat([result.TextReportPath, result.JsonReportPath, result.BackupPath])) File.Delete(path);
+        Assert.True(result.Success, string.Join("\n", result.Errors));
+        return result;
+    }
 
     public static string TempFolder()
     {

@@ -64,13 +64,7 @@ public class NetworkTests
         };
 
         // The single route on the import's target counts as planned; a second run's import deletes it and its step adds it back once.
-        for (var run = 0; run < 2; run++)
-        {
-            var plan = new ProvisioningPlanService().Build(await s.ReadAsync(), options, s.Log);
-            var result = await new ProvisioningExecutor(s.Rci, s.Log).ExecuteAsync(plan, "http", s.Router.HttpPort);
-            foreach (var path in new[] { result.TextReportPath, result.JsonReportPath, result.BackupPath }) File.Delete(path);
-            Assert.True(result.Success, string.Join("\n", result.Errors));
-        }
+        for (var run = 0; run < 2; run++) await Harness.Apply(s.Router, s.Rci, s.Log, options);
 
         var routes = (await s.ReadAsync()).Routes.Where(x => x.Target == "L2TP0").Select(x => $"{x.Network} {x.Mask} {x.Auto} {x.Reject}");
         Assert.Equal(["10.0.0.0 255.0.0.0 True False", "172.16.0.0 255.240.0.0 True False", "198.51.100.0 255.255.255.0 True False"], routes.Order());

@@ -69,10 +69,9 @@ public sealed class CentralWireGuardProvisioningService
         result.CentralTunnelIp = address.Groups[1].Value;
         result.CentralEndpoint = central.Host + ":" + port;
         // "auto" reuses this central host's tunnel from an earlier run, with its address.
-        var id = o.ClientInterfaceId.Equals("auto", StringComparison.OrdinalIgnoreCase)
-            ? ProvisioningExecutor.FindManagedWireGuardInterface(state, "auto", o.CentralHost) is { Length: > 0 } managed ? managed
-            : Enumerable.Range(0, 100).Select(n => "Wireguard" + n).First(x => !state.Interfaces.Contains(x, StringComparer.OrdinalIgnoreCase))
-            : o.ClientInterfaceId;
+        var id = !o.ClientInterfaceId.Equals("auto", StringComparison.OrdinalIgnoreCase) ? o.ClientInterfaceId
+            : ProvisioningExecutor.FindManagedWireGuardInterface(state, "auto", o.CentralHost) is { Length: > 0 } managed ? managed
+            : Enumerable.Range(0, 100).Select(n => "Wireguard" + n).First(x => !state.Interfaces.Contains(x, StringComparer.OrdinalIgnoreCase));
         var current = state.InterfaceDetails.FirstOrDefault(x => x.Id.Equals(id, StringComparison.OrdinalIgnoreCase))?.Address ?? string.Empty;
         result.ClientTunnelIp = Util.IsValidIpv4(current) && Ipv4Network.Network(current, mask) == subnet ? current
             : Ipv4Network.UsableHosts(subnet, mask, 65534).FirstOrDefault(x => !used.Contains(x))
