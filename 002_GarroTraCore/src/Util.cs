@@ -19,8 +19,9 @@ public static class Util {
                 i += 4;
                 continue;
             }
-            bytes.AddRange(Encoding.UTF8.GetBytes(value[i].ToString()));
-            i++;
+            var length = char.IsSurrogatePair(value, i) ? 2 : 1;
+            bytes.AddRange(Encoding.UTF8.GetBytes(value.Substring(i, length)));
+            i += length;
         }
         try { return Encoding.UTF8.GetString(bytes.ToArray()); } catch { return value; }
     }
@@ -36,10 +37,10 @@ public static class Util {
 
     public static string SingleLine(string value) => (value ?? string.Empty).Replace('\r', ' ').Replace('\n', ' ').Trim();
 
-    public static bool IsValidIpv4(string value) => IPAddress.TryParse(value, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork;
+    public static bool IsValidIpv4(string value) => value?.Split('.').Length == 4 && IPAddress.TryParse(value, out var ip) && ip.AddressFamily == AddressFamily.InterNetwork;
 
     public static bool IsValidMask(string value) {
-        if (!IPAddress.TryParse(value, out var ip) || ip.AddressFamily != AddressFamily.InterNetwork) return false;
+        if (value?.Split('.').Length != 4 || !IPAddress.TryParse(value, out var ip) || ip.AddressFamily != AddressFamily.InterNetwork) return false;
         var b = ip.GetAddressBytes();
         var n = (b[0] << 24) | (b[1] << 16) | (b[2] << 8) | b[3];
         var inv = ~n;

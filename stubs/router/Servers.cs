@@ -96,7 +96,8 @@ internal sealed class ByteReader(Stream s, bool telnet)
 public sealed partial class RouterStandIn
 {
     static readonly System.Text.Json.JsonSerializerOptions JsonOut = new() { Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
-    static readonly Lazy<IKeyPair> HostKey = new(() => SshAlgorithms.PublicKey.ECDsaSha2Nistp256.GenerateKeyPair());
+    readonly object _hostKeyGate = new();
+    IKeyPair? _hostKey;
     readonly object _moveGate = new();
     readonly HashSet<string> _sids = [];
     readonly List<string> _challenges = [];
@@ -328,10 +329,25 @@ public sealed partial class RouterStandIn
         return sb.ToString().TrimEnd('\n');
     }
 
+    /// <summary>The SSH host key, kept in the data folder as a router keeps its key across restarts.</summary>
+    IKeyPair HostKey()
+    {
+        lock (_hostKeyGate)
+        {
+            if (_hostKey != null) return _hostKey;
+            var path = Path.Combine(DataFolder, "ssh-host-key.p8");
+            using var ec = System.Security.Cryptography.ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            if (File.Exists(path)) ec.ImportPkcs8PrivateKey(File.ReadAllBytes(path), out _); else File.WriteAllBytes(path, ec.ExportPkcs8PrivateKey());
+            var key = new Microsoft.DevTunnels.Ssh.Algorithms.ECDsa.KeyPair();
+            key.ImportParameters(ec.ExportParameters(true));
+            return _hostKey = key;
+        }
+    }
+
     async Task ServeSsh(TcpClient c)
     {
         using var session = new SshServerSession(SshSessionConfiguration.Default, new TraceSource("router-ssh"));
-        session.Credentials = new SshServerCredentials(HostKey.Value);
+        session.Credentials = new SshServerCredentials(HostKey());
         session.Authenticating += (_, e) =>
         {
             if (e.AuthenticationType == SshAuthenticationType.ClientPassword && CheckLogin(e.Username ?? "", e.Password ?? ""))

@@ -41,7 +41,7 @@ PresharedKey = $psk
 AllowedIPs = 10.66.66.2/32
 CONF
 printf 'private-key %s\nlisten-port 51443\npeer %s %s 10.66.66.2/32\n' "$key" "$peer" "$psk" > "$s/awg0.state"
-rm -f "$s/host_key" "$s/dropbear.pid"; dropbearkey -t ed25519 -f "$s/host_key" >/dev/null 2>&1
+rm -f "$s/dropbear.pid"; [ -f "$s/host_key" ] || dropbearkey -t ed25519 -f "$s/host_key" >/dev/null 2>&1
 
 unshare -m sh -c 'set -e; mount --bind "$1" /srv; mount --bind "$2" /usr/local/bin
   for f in passwd shadow; do mount --bind "$1/etc/$f" /etc/$f; done

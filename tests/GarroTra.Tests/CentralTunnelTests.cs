@@ -2,6 +2,7 @@ using System.Text.RegularExpressions;
 using GarroTra.Core;
 using GarroTra.Core.Models;
 using GarroTra.Core.Services;
+using GarroTra.Core.Transport;
 using GarroTra.Stubs.Router;
 
 namespace GarroTra.Tests;
@@ -164,5 +165,11 @@ public class CentralTunnelTests
         Assert.Equal("NewPass#2026", router.AdminPassword);
         Assert.Equal("NewPass#2026", rci.Password);
         Assert.Contains("NDM CLI SSH", File.ReadAllText(log.FilePath));
+
+        // Another key than the one first seen at the router's SSH address refuses the console.
+        Harness.ChangeKnownHostKey(router.Address, router.SshPort);
+        using var ssh = new NdmSsh(router.Address, "admin", "NewPass#2026", router.SshPort);
+        Assert.ThrowsAny<Exception>(ssh.Connect);
+        Assert.False(ssh.Connected);
     }
 }

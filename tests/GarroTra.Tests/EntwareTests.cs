@@ -79,6 +79,10 @@ public class EntwareTests
         var service = new AwgManagerService(rci, log);
         var options = new AwgManagerOptions { Enabled = true, ThirdPartyConsent = true, WaitMinutes = 5 };
 
+        // Without the installer nothing is there: the files that ls names as missing do not count.
+        var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => service.ApplyAsync(new AwgManagerOptions { Enabled = true, ThirdPartyConsent = true, WaitMinutes = 5, InstallOrUpdate = false }, state));
+        Assert.StartsWith("Пакет AWG Manager не подтверждён", missing.Message);
+
         var first = await service.ApplyAsync(options, state);
         Assert.True(first.Installed && first.Running && first.HealthOk, first.Warning);
         Assert.Equal(("1.0.0", 2222), (first.Version, first.Port));

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
@@ -20,6 +21,15 @@ internal static class Harness
     // The stand-ins answer from this process's thread pool; on two cores a cold pool answers a
     // shell read later than the quiet period the shell clients wait for.
     static Harness() => ThreadPool.SetMinThreads(16, 16);
+
+    /// <summary>The tests keep their own local app data (known SSH host keys, downloads), apart from other runs.</summary>
+    [ModuleInitializer]
+    internal static void OwnAppData() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", TempFolder());
+
+    /// <summary>Stores another key for host:port, as if the server's key had changed since it was first seen.</summary>
+    public static void ChangeKnownHostKey(string host, int port) =>
+        File.WriteAllLines(SshHostKeys.FilePath, File.ReadAllLines(SshHostKeys.FilePath)
+            .Select(x => x.StartsWith($"[{host}]:{port} ") ? $"[{host}]:{port} ssh-ed25519 {Convert.ToBase64String(new byte[51])}" : x));
 
     public static string NewAddress() => $"127.{Random.Shared.Next(10, 250)}.{Interlocked.Increment(ref _next) % 250 + 1}.1";
 

@@ -46,6 +46,8 @@ public class PlanAndApplyTests
         Assert.DoesNotContain("PppPass123", safe);
         Assert.Contains(plan.Steps.SelectMany(x => x.Commands), x => x.UnsafeCommand.Contains("PppPass123"));
         Assert.NotEmpty(plan.Warnings);
+        // The plan shows the provider-DNS ignore where it runs: after the downloads, not before them.
+        Assert.Equal(["dns-finalize"], plan.Steps.Where(x => x.Commands.Any(c => c.UnsafeCommand.EndsWith("no ip name-servers"))).Select(x => x.Id));
 
         var service = new ProvisioningPlanService();
         void Refused(Action<ProvisioningOptions> change, string message)

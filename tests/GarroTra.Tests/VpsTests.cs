@@ -62,6 +62,12 @@ public class VpsTests
         Assert.Equal(vps.Options.VpsHost + ":51443", Field(client, "Endpoint"));
         foreach (var awg in new[] { "Jc", "Jmin", "Jmax", "S1", "S2", "S3", "S4", "H1", "H2", "H3", "H4" })
             Assert.Equal(Field(before, awg), Field(client, awg));
+
+        // Another key than the one first seen at the VPS address: refused, and nothing changes there.
+        Harness.ChangeKnownHostKey(vps.Options.VpsHost, vps.Options.VpsSshPort);
+        var state = vps.State;
+        await Assert.ThrowsAnyAsync<Exception>(() => new Awg2VpsProvisioningService(Harness.Log()).CreateClientAsync(vps.Options, "KQI-test"));
+        Assert.Equal(state, vps.State);
     }
 
     [Fact]

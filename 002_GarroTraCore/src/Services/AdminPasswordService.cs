@@ -236,7 +236,7 @@ public sealed class AdminPasswordService
             _log.Write("Пароль администратора", "Смена пароля подтверждена", "Метод: " + method + ". Новая сессия запросила challenge, новый пароль прошёл авторизацию, пустой пароль отклонён" + (hashConfirmed ? ", running-config содержит запись пароля." : ". OEM running-config не показал запись пароля, но фактическая авторизация подтверждена."));
             return true;
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             var message = "Проверка после метода " + method + ": " + ex.Message;
             errors.Add(message);

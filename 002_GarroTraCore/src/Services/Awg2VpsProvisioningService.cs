@@ -2,6 +2,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
+using GarroTra.Core.Transport;
 using Renci.SshNet;
 
 namespace GarroTra.Core.Services;
@@ -28,7 +29,7 @@ public sealed class Awg2VpsProvisioningService
     {
         Validate(o);
         var info = new ConnectionInfo(o.VpsHost.Trim(), o.VpsSshPort, o.VpsUsername.Trim(), new PasswordAuthenticationMethod(o.VpsUsername.Trim(), o.VpsPassword)) { Timeout = TimeSpan.FromSeconds(15) };
-        using var ssh = new SshClient(info);
+        using var ssh = SshHostKeys.Checked(new SshClient(info));
         ssh.Connect(); ct.ThrowIfCancellationRequested();
         progress?.Invoke("AWG 2.0: подключился к VPS, проверяю контейнер и конфигурацию…");
         ExecOk(ssh, "docker inspect " + Sh(o.VpsContainer) + " >/dev/null 2>&1", "Docker-контейнер AWG 2.0 не найден");
@@ -76,7 +77,7 @@ public sealed class Awg2VpsProvisioningService
     {
         if (string.IsNullOrWhiteSpace(created.ClientPublicKey)) return;
         var info = new ConnectionInfo(o.VpsHost.Trim(), o.VpsSshPort, o.VpsUsername.Trim(), new PasswordAuthenticationMethod(o.VpsUsername.Trim(), o.VpsPassword)) { Timeout = TimeSpan.FromSeconds(15) };
-        using var ssh = new SshClient(info); ssh.Connect(); cancellationToken.ThrowIfCancellationRequested();
+        using var ssh = SshHostKeys.Checked(new SshClient(info)); ssh.Connect(); cancellationToken.ThrowIfCancellationRequested();
         progress?.Invoke("AWG 2.0: откатываю peer " + created.ClientIp + " на VPS…");
         Exec(ssh, $"docker exec {Sh(o.VpsContainer)} awg set {Sh(o.VpsInterface)} peer {Sh(created.ClientPublicKey)} remove");
         if (!string.IsNullOrWhiteSpace(created.ServerBackupPath)) ExecOk(ssh, "cp -p " + Sh(created.ServerBackupPath) + " " + Sh(o.VpsServerConfigPath), "Не удалось восстановить AWG server config из резервной копии");

@@ -472,8 +472,9 @@ public sealed class AwgManagerService
     {
         string normalized = diagnostic.ToLowerInvariant();
         bool packagePresent = Regex.IsMatch(normalized, @"(?:^|\s)awg-manager\s+-\s+\S+");
-        bool fileInstalled = normalized.Contains("/opt/bin/awg-manager");
-        bool initPresent = normalized.Contains("/opt/etc/init.d/s99awg-manager");
+        // Only the lines that ls -l lists count: its error lines name the missing paths too.
+        bool fileInstalled = Regex.IsMatch(normalized, @"(?m)^[-l][-rwxst]{9}\S*\s.*/opt/bin/awg-manager\b");
+        bool initPresent = Regex.IsMatch(normalized, @"(?m)^[-l][-rwxst]{9}\S*\s.*/opt/etc/init\.d/s99awg-manager\b");
         return packagePresent || (fileInstalled && initPresent);
     }
 

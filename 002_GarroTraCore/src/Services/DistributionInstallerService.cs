@@ -129,7 +129,7 @@ public sealed class DistributionInstallerService
 
             progress?.Invoke($"Передаю {fileName} в {remoteDir} по SFTP…");
             Exec(ssh, "mkdir -p " + RouterShellSession.Quote(remoteDir), 1, "Не удалось создать удалённый каталог");
-            using var sftp = new SftpClient(connection);
+            using var sftp = SshHostKeys.Checked(new SftpClient(connection));
             sftp.Connect();
             using (var stream = File.OpenRead(local)) sftp.UploadFile(stream, remoteFile, true);
             result.RemoteFile = remoteFile;
@@ -170,7 +170,7 @@ public sealed class DistributionInstallerService
     /// </summary>
     private SshClient Connect(ConnectionInfo connection, RouterInfo state, DistributionInstallResult result, Action<string>? progress)
     {
-        var ssh = new SshClient(connection);
+        var ssh = SshHostKeys.Checked(new SshClient(connection));
         try
         {
             ssh.Connect();
@@ -191,7 +191,7 @@ public sealed class DistributionInstallerService
 
         for (var attempt = 1; ; attempt++)
         {
-            ssh = new SshClient(connection);
+            ssh = SshHostKeys.Checked(new SshClient(connection));
             try
             {
                 ssh.Connect();

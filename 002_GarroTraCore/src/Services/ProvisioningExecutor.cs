@@ -476,8 +476,9 @@ public sealed class ProvisioningExecutor
                                 var vpsService = new Awg2VpsProvisioningService(_log);
                                 createdAwgPeer = await vpsService.CreateClientAsync(wgOptions, tunnelName, message => Progress?.Invoke(message), cancellationToken);
                                 // If import on the router fails after the VPS peer was created,
-                                // the peer is removed so no orphan is left on the VPS. A rollback
-                                // failure is only logged, and the original error is rethrown.
+                                // the peer is removed so no orphan is left on the VPS, also after a
+                                // cancel. A rollback failure is only logged, and the original error
+                                // is rethrown.
                                 try
                                 {
                                     var import = await api.ImportAndStartAsync(createdAwgPeer.ClientConfig, createdAwgPeer.TunnelName, _rci.Username, _rci.Password, support.Backend, cancellationToken);
@@ -487,7 +488,7 @@ public sealed class ProvisioningExecutor
                                 {
                                     try
                                     {
-                                        await vpsService.RollbackClientAsync(wgOptions, createdAwgPeer, message => Progress?.Invoke(message), cancellationToken);
+                                        await vpsService.RollbackClientAsync(wgOptions, createdAwgPeer, message => Progress?.Invoke(message), CancellationToken.None);
                                     }
                                     catch (Exception rollback)
                                     {
@@ -931,9 +932,10 @@ public sealed class ProvisioningExecutor
                 return "Пропущен: выбранный дистрибутив зависит от успешно установленного AWG Manager.";
             }
 
-            if (plan.Options.Distribution.UseNewRootPassword && failedStepIds.Contains("root-password"))
+            // The root-password step is skipped when OPKG failed, so its password was never set.
+            if (plan.Options.Distribution.UseNewRootPassword && (failedStepIds.Contains("root-password") || failedStepIds.Contains("opkg")))
             {
-                return "Пропущен: для SSH/SFTP выбран новый пароль root, но этап смены пароля завершился ошибкой.";
+                return "Пропущен: для SSH/SFTP выбран новый пароль root, но этап смены пароля не выполнен.";
             }
         }
 

@@ -179,9 +179,9 @@ public sealed class ProvisioningPlanService
                 SafeCommand = $"dns-proxy https upstream: очистить и записать {normalization.AppliedUrls.Count} URL",
                 UnsafeCommand = "structured-rci",
             });
-            // Provider DNS is set here with the user's IgnoreProviderDns value; when ignoring is
-            // requested it is enforced again in dns-finalize.
-            if (!string.IsNullOrWhiteSpace(options.Dns.WanInterface))
+            // Provider DNS is allowed here; an ignore waits for dns-finalize, after the downloads,
+            // as the executor defers it.
+            if (!string.IsNullOrWhiteSpace(options.Dns.WanInterface) && !options.Dns.IgnoreProviderDns)
             {
                 step.Commands.Add(Command(
                     CommandBuilder.ProviderDns(

@@ -91,7 +91,7 @@ public sealed class RootPasswordService
         progress?.Invoke($"Пароль root: проверяю вход root@{host}:{options.SshPort}…");
         try
         {
-            using var ssh = new SshClient(new ConnectionInfo(host, options.SshPort, "root", new PasswordAuthenticationMethod("root", options.NewPassword)) { Timeout = TimeSpan.FromSeconds(15) });
+            using var ssh = SshHostKeys.Checked(new SshClient(new ConnectionInfo(host, options.SshPort, "root", new PasswordAuthenticationMethod("root", options.NewPassword)) { Timeout = TimeSpan.FromSeconds(15) }));
             ssh.Connect();
         }
         catch (Exception ex)

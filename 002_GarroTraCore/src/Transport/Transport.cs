@@ -40,7 +40,7 @@ public sealed class NdmSsh : INdmShell
         {
             Timeout = TimeSpan.FromSeconds(timeoutSeconds)
         };
-        _client = new SshClient(connection);
+        _client = SshHostKeys.Checked(new SshClient(connection));
     }
 
     public void Connect()
@@ -174,6 +174,7 @@ public sealed class NdmTelnet : INdmShell
     private readonly int _port, _timeoutMs;
     private TcpClient? _tcp;
     private NetworkStream? _stream;
+    private readonly Decoder _utf8 = Encoding.UTF8.GetDecoder();
     private const byte Iac = 255, Dont = 254, Do = 253, Wont = 252, Will = 251;
 
     public bool Connected => _tcp?.Connected == true;
@@ -185,6 +186,7 @@ public sealed class NdmTelnet : INdmShell
 
     public void Connect()
     {
+        _tcp?.Close();
         _tcp = new TcpClient();
         // The connect is bounded by the configured timeout, because TcpClient has no connect
         // timeout of its own.
@@ -360,7 +362,7 @@ public sealed class NdmTelnet : INdmShell
     /// </summary>
     private string Filter(byte[] data, int length)
     {
-        var output = new StringBuilder();
+        var output = new List<byte>(length);
         for (var i = 0; i < length; i++)
         {
             if (data[i] == Iac && i + 2 < length)
@@ -374,9 +376,11 @@ public sealed class NdmTelnet : INdmShell
                 }
                 i += 2;
             }
-            else if (data[i] >= 32 || data[i] == 27 || data[i] == '\n' || data[i] == '\r' || data[i] == '\t') output.Append((char)data[i]);
+            else if (data[i] >= 32 || data[i] == 27 || data[i] == '\n' || data[i] == '\r' || data[i] == '\t') output.Add(data[i]);
         }
-        return output.ToString();
+        var bytes = output.ToArray();
+        var chars = new char[_utf8.GetCharCount(bytes, 0, bytes.Length)];
+        return new string(chars, 0, _utf8.GetChars(bytes, 0, bytes.Length, chars, 0));
     }
 
     private static string CleanEcho(string raw, string command)
