@@ -186,7 +186,7 @@ public sealed class ProvisioningPlanService
                 step.Commands.Add(Command(
                     CommandBuilder.ProviderDns(
                         options.Dns.WanInterface,
-                        options.Dns.IgnoreProviderDns),
+                        false),
                     log));
             }
             plan.Steps.Add(step);
