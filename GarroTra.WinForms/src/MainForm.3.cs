@@ -142,16 +142,16 @@ public sealed partial class MainForm : Form
     /// written twice. A number box still being typed into is not read (that would commit its
     /// half-typed text): the save waits until it is left.
     /// </summary>
-    private void cd(object? e, EventArgs x) { _saveDebounce.Stop(); if (WizardControls().Any(c => c.Control is NumericUpDown { ContainsFocus: true })) _saveDebounce.Start(); else SaveWizardSettingsSafely(); }
+    private void SaveDebounce_Tick(object? sender, EventArgs e) { _saveDebounce.Stop(); if (WizardControls().Any(c => c.Control is NumericUpDown { ContainsFocus: true })) _saveDebounce.Start(); else SaveWizardSettingsSafely(); }
     /// <summary>
     /// Same as above but on closing, so edits still inside the debounce window are not lost.
     /// </summary>
-    private void ce(object? e, FormClosingEventArgs x) { _saveDebounce.Stop(); SaveWizardSettingsSafely(); }
+    private void MainForm_FormClosing(object? sender, FormClosingEventArgs e) { _saveDebounce.Stop(); SaveWizardSettingsSafely(); }
     /// <summary>
     /// async void is the required event-handler shape; the internet scenario prompt appears only
     /// after the update check finishes.
     /// </summary>
-    private async void cf(object? e, EventArgs x)
+    private async void MainForm_Shown(object? sender, EventArgs e)
     {
         await CheckForUpdatesAsync(true);
         ConfirmInternetScenario();
@@ -160,17 +160,17 @@ public sealed partial class MainForm : Form
     /// Runs once the form has closed: running work and the update check are cancelled first, and
     /// only then are the debounce timer, log, log window and the _rci connection disposed.
     /// </summary>
-    private void cg(object? e, FormClosedEventArgs x) { _cts?.Cancel(); _updateLifetime.Cancel(); _saveDebounce.Dispose(); _log.Dispose(); _logForm.Dispose(); _rci.Dispose(); }
+    private void MainForm_FormClosed(object? sender, FormClosedEventArgs e) { _cts?.Cancel(); _updateLifetime.Cancel(); _saveDebounce.Dispose(); _log.Dispose(); _logForm.Dispose(); _rci.Dispose(); }
     /// <summary>
     /// Marshalled to the UI thread for the same reason; the status text may be set from background
     /// work.
     /// </summary>
-    private void ey(string message) => BeginInvoke(() => _status.Text = message);
+    private void Executor_Progress(string message) => BeginInvoke(() => _status.Text = message);
     /// <summary>
     /// Progress callbacks can arrive from a worker thread, so all control updates are marshalled
     /// onto the UI thread with BeginInvoke.
     /// </summary>
-    private void ez(PlanStep step, int current, int total) => BeginInvoke(() =>
+    private void Executor_StepChanged(PlanStep step, int current, int total) => BeginInvoke(() =>
     {
         // The bar's Maximum is at least 1 even when total is zero or negative, so an empty plan
         // still yields a valid range.
@@ -181,5 +181,5 @@ public sealed partial class MainForm : Form
         _status.Text = $"{step.Title}: {step.Status}";
         RenderPlan();
     });
-    private bool fa(RouterProfile x) => x.Id == _profile.Id;
+    private bool IsCurrentProfile(RouterProfile profile) => profile.Id == _profile.Id;
 }

@@ -300,10 +300,10 @@ public sealed partial class MainForm
         UpdateWireGuardUi();
         UpdateNavigation();
         foreach (var (_, control) in WizardControls()) WatchEdits(control);
-        _saveDebounce.Tick += cd;
-        FormClosing += ce;
-        Shown += cf;
-        FormClosed += cg;
+        _saveDebounce.Tick += SaveDebounce_Tick;
+        FormClosing += MainForm_FormClosing;
+        Shown += MainForm_Shown;
+        FormClosed += MainForm_FormClosed;
     }
 
     private void BuildLayout()
@@ -741,8 +741,8 @@ public sealed partial class MainForm
         try
         {
             var executor = new ProvisioningExecutor(_rci, _log);
-            executor.StepChanged += ez;
-            executor.Progress += ey;
+            executor.StepChanged += Executor_StepChanged;
+            executor.Progress += Executor_Progress;
             executor.EulaAcceptanceRequested = (command, _) => Task.FromResult((bool)Invoke(() => MessageBox.Show(this,
                 "Роутер требует принять лицензионное соглашение и политику конфиденциальности Quatano (eula accept, dpn accept), прежде чем выполнить:\n\n" + command + "\n\nПринять документы и продолжить?",
                 "Обязательные документы Quatano", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes));
@@ -804,7 +804,7 @@ public sealed partial class MainForm
     {
         var address = new Uri(_rci.BaseUrl);
         _profile.Host = address.Host; _profile.Port = address.Port;
-        var stored = _profiles.LoadProfiles().FirstOrDefault(fa);
+        var stored = _profiles.LoadProfiles().FirstOrDefault(IsCurrentProfile);
         if (stored is null) return;
         stored.Host = address.Host; stored.Port = address.Port;
         _profiles.Upsert(stored);
@@ -995,7 +995,7 @@ public sealed partial class MainForm
     {
         try
         {
-            var stored = _profiles.LoadProfiles().FirstOrDefault(fa);
+            var stored = _profiles.LoadProfiles().FirstOrDefault(IsCurrentProfile);
             if (stored is null) return;
             stored.WizardValues.Clear();
             foreach (var (name, control) in WizardControls())
@@ -1021,7 +1021,7 @@ public sealed partial class MainForm
 
     private void RestoreWizardSettings()
     {
-        var stored = _profiles.LoadProfiles().FirstOrDefault(fa);
+        var stored = _profiles.LoadProfiles().FirstOrDefault(IsCurrentProfile);
         if (stored is null) return;
         foreach (var (name, control) in WizardControls())
         {
