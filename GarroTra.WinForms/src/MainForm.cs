@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Threading;
+using GarroTra.Core;
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
 using GarroTra.Core.Security;
@@ -30,8 +31,8 @@ public sealed partial class MainForm : Form
     {
         var page = Page($"{number}. О программе"); var s = Stack();
         s.Controls.Add(Header("GarroTra"));
-        _aboutVersion.Text = "Версия: 1.5.0";
-        _aboutEdition.Text = "Редакция: версия с AWG Manager";
+        _aboutVersion.Text = "Версия: " + AppVersion.DisplayVersion;
+        _aboutEdition.Text = "Редакция: " + AppVersion.EditionName;
         s.Controls.Add(_aboutVersion);
         s.Controls.Add(_aboutEdition);
         s.Controls.Add(Paragraph("GarroTra — инструмент быстрой первоначальной и повторной настройки роутеров Quatano и Netcraze на базе операционной системы QuatanoOS. После авторизации все доступные действия находятся в одном окне: разделы можно включать, раскрывать для редактирования и запускать одной кнопкой «Выполнить»."));
@@ -74,8 +75,8 @@ public sealed partial class MainForm : Form
         _checkUpdates.Click += async (_, _) => await CheckForUpdatesAsync(false);
         _downloadUpdate.Click += async (_, _) => await DownloadUpdateAsync();
         _openProductPage.Click += (_, _) => OpenUrl("https://vendor.example/garrotra/");
-        _openTelegram.Click += (_, _) => OpenUrl("https://t.me/example_channel");
-        _openBoosty.Click += (_, _) => OpenUrl("https://boosty.to/example_author");
+        _openTelegram.Click += (_, _) => OpenUrl(AppVersion.TelegramUrl);
+        _openBoosty.Click += (_, _) => OpenUrl(AppVersion.BoostyUrl);
     }
 
     /// <summary>
