@@ -8,8 +8,6 @@ namespace GarroTra.WinForms;
 
 public sealed partial class MainForm : Form
 {
-    // State population, navigation and compatibility guards
-
     private void PopulateFromState(bool initial)
     {
         // Handlers fired by the programmatic changes below check this flag, so filling the form
@@ -76,8 +74,8 @@ public sealed partial class MainForm : Form
                 _telnetWan.Checked = _state.RemoteManagement.TelnetSecurityLevel.Equals("public", StringComparison.OrdinalIgnoreCase);
                 if (_ntpServers.Text.Length == 0) _ntpServers.Text = string.Join(Environment.NewLine, _state.TimeSync.NtpServers);
                 // Clamping keeps an out-of-range router period from throwing when assigned to the
-                // numeric control. For example, with a maximum of 1440, a value of 5000 shows as
-                // 1440.
+                // numeric control. For example, with the maximum of 40320, a value of 50000 shows as
+                // 40320.
                 _ntpSyncPeriod.Value = Math.Clamp(
                     _state.TimeSync.SyncPeriodMinutes,
                     (int)_ntpSyncPeriod.Minimum,
@@ -253,7 +251,7 @@ public sealed partial class MainForm : Form
 
     private string DescribeOpkgSourceForUi()
     {
-        if (_opkgArchitecture.SelectedIndex != 4)
+        if (_opkgArchitecture.SelectedIndex != (int)EntwareArchitecture.Custom)
         {
             return "официальный bin.entware.net";
         }
@@ -268,7 +266,7 @@ public sealed partial class MainForm : Form
         _opkgArchitecture.Enabled = opkgEnabled;
         // The URL box is editable only while OPKG is on and index 4 is chosen.
         // DescribeOpkgSourceForUi treats that same index as the user URL.
-        _opkgInstallerUrl.Enabled = opkgEnabled && _opkgArchitecture.SelectedIndex == 4;
+        _opkgInstallerUrl.Enabled = opkgEnabled && _opkgArchitecture.SelectedIndex == (int)EntwareArchitecture.Custom;
         _opkgWait.Enabled = opkgEnabled;
         _opkgUpdate.Enabled = opkgEnabled;
         _opkgConfirmComponent.Enabled = opkgEnabled;
@@ -362,7 +360,7 @@ public sealed partial class MainForm : Form
         var managementTunnelEnabled = _l2tpEnable.Checked || _wgEnable.Checked;
         // The WireGuard-specific controls depend only on the WireGuard flag. The shared
         // central-host fields are enabled for either tunnel type.
-        var awgEnabled = _wgEnable.Checked;
+        var wireGuardEnabled = _wgEnable.Checked;
         foreach (var control in new Control[]
         {
             _wgCentralHost, _wgCentralFallback, _wgCentralSshPort, _wgCentralUser,
@@ -398,7 +396,7 @@ public sealed partial class MainForm : Form
             _wgConfigureFirewall, _wgConfigureRoutes, _wgAllowPrivateRouting, _wgCreateCentral
         })
         {
-            control.Enabled = awgEnabled;
+            control.Enabled = wireGuardEnabled;
         }
         // AWG 2.0 stays selectable even with no management tunnel, because it is a separate user
         // VPN.
