@@ -57,8 +57,8 @@ public sealed class ConnectionForm : Form
         LoadProfiles();
         _profile.SelectedIndexChanged += (_, _) => LoadSelectedProfile();
         _protocol.SelectedIndexChanged += (_, _) => SetDefaultPort();
-        _check.Click += async (_, _) => await TestAsync(false);
-        _connect.Click += async (_, _) => await TestAsync(true);
+        _check.Click += async (_, _) => await CheckOrConnectAsync(false);
+        _connect.Click += async (_, _) => await CheckOrConnectAsync(true);
         _delete.Click += (_, _) => DeleteSelectedProfile();
         _showAuthLog.Click += (_, _) => ShowAuthenticationLog();
         LoadSelectedProfile();
@@ -134,10 +134,10 @@ public sealed class ConnectionForm : Form
         _autoAttempted = true;
         var settings = _profiles.LoadSettings();
         if (!settings.AutoConnectLastProfile || _profile.SelectedItem is not RouterProfile) return;
-        await TestAsync(true);
+        await CheckOrConnectAsync(true);
     }
 
-    private async Task TestAsync(bool connect)
+    private async Task CheckOrConnectAsync(bool connect)
     {
         ResetAuthenticationDiagnostics(connect ? "Подключение" : "Проверка подключения");
         // The typed password is registered before any line is logged, so even the first client
@@ -185,14 +185,14 @@ public sealed class ConnectionForm : Form
             {
                 // A null result means the user cancelled. Otherwise the method returns the same
                 // client, either after a skip or after the password change.
-                RciClient? replacementClient = await OfferPasswordChangeAsync(client, profile, info);
-                if (replacementClient is null)
+                RciClient? keptClient = await OfferPasswordChangeAsync(client, profile, info);
+                if (keptClient is null)
                 {
                     client.Dispose(); client = null;
                     _result.ForeColor = SystemColors.GrayText; _result.Text = "Подключение отменено пользователем.";
                     return;
                 }
-                client = replacementClient;
+                client = keptClient;
                 // Router info is read again after the password change so the shown and returned
                 // details come from the session that is in use now.
                 info = await new RouterDiscoveryService(client).ReadAsync();
@@ -233,7 +233,7 @@ public sealed class ConnectionForm : Form
         AddDiagnostic("Пользователь подтвердил установку нового пароля. Значение пароля не журналируется.");
         // A separate masking log with both the old and the new password copies its lines into the
         // sign-in log through LineWritten.
-        using var passwordLog = new SafeLog((string?)null);
+        using var passwordLog = new SafeLog();
         passwordLog.RegisterSecret(_password.Text);
         passwordLog.RegisterSecret(newPassword);
         passwordLog.LineWritten += AddDiagnostic;
@@ -391,9 +391,7 @@ public sealed class ConnectionForm : Form
 
     private static string BuildConnectedText(RouterInfo info)
     {
-        var parts = new List<string> { "Соединение установлено." };
-        parts.Add($"Модель: {Fallback(info.Model)}; QuatanoOS: {Fallback(info.QuatanoOsVersion)}; имя: {Fallback(info.DeviceName)}.");
-        return string.Join(" ", parts);
+        return $"Соединение установлено. Модель: {Fallback(info.Model)}; QuatanoOS: {Fallback(info.QuatanoOsVersion)}; имя: {Fallback(info.DeviceName)}.";
     }
 
     private static string Fallback(string value) => string.IsNullOrWhiteSpace(value) ? "не определено" : value;

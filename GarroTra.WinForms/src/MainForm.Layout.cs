@@ -44,10 +44,10 @@ public sealed partial class MainForm : Form
         AddWide(table, new Label { Text = "Подключение root SSH/SFTP", AutoSize = true, Font = new Font(SystemFonts.MessageBoxFont?.FontFamily ?? FontFamily.GenericSansSerif, SystemFonts.MessageBoxFont?.Size ?? 9f, FontStyle.Bold), Margin = new Padding(0, 18, 0, 4) });
         AddRow(table, "Пользователь", _distributionSshUser);
         AddRow(table, "Порт", _distributionSshPort);
-        FlowLayoutPanel PasswordRow = new() { AutoSize = true, WrapContents = false };
-        PasswordRow.Controls.Add(_distributionSshPassword);
-        PasswordRow.Controls.Add(_distributionShowPassword);
-        AddRow(table, "Пароль SSH/SFTP", PasswordRow);
+        FlowLayoutPanel passwordRow = new() { AutoSize = true, WrapContents = false };
+        passwordRow.Controls.Add(_distributionSshPassword);
+        passwordRow.Controls.Add(_distributionShowPassword);
+        AddRow(table, "Пароль SSH/SFTP", passwordRow);
         AddWide(table, _distributionUseRootPassword);
         AddWide(table, _distributionRequiresOpkg);
         AddWide(table, _distributionRequiresAwg);

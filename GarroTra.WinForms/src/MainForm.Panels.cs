@@ -148,9 +148,9 @@ public sealed partial class MainForm
         AddRow(table, "VPS", _wgVpsHost);
         AddRow(table, "SSH-порт VPS", _wgVpsPort);
         AddRow(table, "Пользователь VPS", _wgVpsUser);
-        FlowLayoutPanel pass2 = new() { AutoSize = true, WrapContents = false };
-        pass2.Controls.Add(_wgVpsPassword); pass2.Controls.Add(_wgVpsShowPassword);
-        AddRow(table, "Пароль VPS", pass2);
+        FlowLayoutPanel vpsPasswordRow = new() { AutoSize = true, WrapContents = false };
+        vpsPasswordRow.Controls.Add(_wgVpsPassword); vpsPasswordRow.Controls.Add(_wgVpsShowPassword);
+        AddRow(table, "Пароль VPS", vpsPasswordRow);
         AddRow(table, "Docker container", _wgVpsContainer);
         AddRow(table, "AWG interface", _wgVpsInterface);
         AddRow(table, "Server config", _wgVpsConfigPath);
@@ -323,11 +323,11 @@ public sealed partial class MainForm
         AddRow(t, "SSH-порт root", _rootSshPort);
         // The password box, show toggle and generate button sit in one non-wrapping row so all
         // three stay in the value cell. The confirmation box is a separate row below.
-        FlowLayoutPanel passwordPair = new() { AutoSize = true, WrapContents = false };
-        passwordPair.Controls.Add(_rootPassword);
-        passwordPair.Controls.Add(_rootPasswordShow);
-        passwordPair.Controls.Add(_rootPasswordGenerate);
-        AddRow(t, "Новый пароль root", passwordPair);
+        FlowLayoutPanel passwordRow = new() { AutoSize = true, WrapContents = false };
+        passwordRow.Controls.Add(_rootPassword);
+        passwordRow.Controls.Add(_rootPasswordShow);
+        passwordRow.Controls.Add(_rootPasswordGenerate);
+        AddRow(t, "Новый пароль root", passwordRow);
         AddRow(t, "Повторите пароль root", _rootPasswordConfirm);
         AddWide(t, _rootPasswordVerify);
         AddWide(t, _rootPasswordStatus);
