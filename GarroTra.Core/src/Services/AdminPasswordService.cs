@@ -81,33 +81,33 @@ public sealed class AdminPasswordService
 
     private async Task<bool> TryOneLineRciAsync(AdminPasswordOptions options, List<string> errors, CancellationToken cancellationToken)
     {
-        foreach (var variant in new[]
+        foreach (var variant in new (string Name, string Command)[]
         {
             ("RCI one-line plain", CommandBuilder.SetUserPassword(options.Username, options.NewPassword)),
             ("RCI one-line legacy", CommandBuilder.SetUserPasswordLegacy(options.Username, options.NewPassword))
         })
         {
             var accepted = false;
-            var result = await _commands.TryExecuteAsync("Пароль администратора / " + variant.Item1, variant.Item2, 0, cancellationToken);
+            var result = await _commands.TryExecuteAsync("Пароль администратора / " + variant.Name, variant.Command, 0, cancellationToken);
             if (result.Success)
             {
                 accepted = true;
-                _log.Write("Пароль администратора", variant.Item1 + " принят", "Проверка результата будет выполнена новой сессией.");
+                _log.Write("Пароль администратора", variant.Name + " принят", "Проверка результата будет выполнена новой сессией.");
             }
             else if (RciErrorClassifier.IsEulaNotAccepted(result.Raw))
             {
                 try
                 {
-                    await _commands.ExecuteAsync("Пароль администратора / " + variant.Item1, [variant.Item2], 0, cancellationToken);
+                    await _commands.ExecuteAsync("Пароль администратора / " + variant.Name, [variant.Command], 0, cancellationToken);
                     accepted = true;
                 }
-                catch (Exception ex) { errors.Add(variant.Item1 + " после EULA: " + ex.Message); }
+                catch (Exception ex) { errors.Add(variant.Name + " после EULA: " + ex.Message); }
             }
-            else errors.Add(variant.Item1 + ": " + result.Raw);
+            else errors.Add(variant.Name + ": " + result.Raw);
 
             // A command reported as accepted still counts only if verification succeeds; otherwise
             // the next variant is tried.
-            if (accepted && await TryVerifyAndAdoptAsync(variant.Item1, options, errors, cancellationToken))
+            if (accepted && await TryVerifyAndAdoptAsync(variant.Name, options, errors, cancellationToken))
                 return true;
         }
         return false;
@@ -115,20 +115,20 @@ public sealed class AdminPasswordService
 
     private async Task<bool> TryContextRciAsync(AdminPasswordOptions options, List<string> errors, CancellationToken cancellationToken)
     {
-        foreach (var variant in new[] { ("RCI context plain", "password plain " + options.NewPassword), ("RCI context legacy", "password " + options.NewPassword) })
+        foreach (var variant in new (string Name, string Command)[] { ("RCI context plain", "password plain " + options.NewPassword), ("RCI context legacy", "password " + options.NewPassword) })
         {
             // Sent as one structured batch so the password command runs inside the "user" context
             // and "exit" leaves it in the same request.
             object[] entries = [
                 new Dictionary<string, object?>{["parse"] = "user " + options.Username},
-                new Dictionary<string, object?>{["parse"] = variant.Item2},
+                new Dictionary<string, object?>{["parse"] = variant.Command},
                 new Dictionary<string, object?>{["parse"] = "exit"}
             ];
             var result = await _rci.ExecuteStructuredAsync(entries, cancellationToken);
-            _log.Write("Пароль администратора / " + variant.Item1, "user " + options.Username + " → password *** → exit", result.Raw);
+            _log.Write("Пароль администратора / " + variant.Name, "user " + options.Username + " → password *** → exit", result.Raw);
             // A refused batch skips verification, since nothing was changed.
-            if (!result.Success) { errors.Add(variant.Item1 + ": " + result.Raw); continue; }
-            if (await TryVerifyAndAdoptAsync(variant.Item1, options, errors, cancellationToken)) return true;
+            if (!result.Success) { errors.Add(variant.Name + ": " + result.Raw); continue; }
+            if (await TryVerifyAndAdoptAsync(variant.Name, options, errors, cancellationToken)) return true;
         }
         return false;
     }
@@ -141,8 +141,8 @@ public sealed class AdminPasswordService
         // With an empty current password Telnet is tried first, otherwise SSH first; both use a
         // 20-second timeout.
         var candidates = _rci.Password.Length == 0
-            ? new[] { ("Telnet", (Func<INdmShell>)(() => new NdmTelnet(host, _rci.Username, _rci.Password, telnetPort, 20))), ("SSH", () => new NdmSsh(host, _rci.Username, _rci.Password, sshPort, 20)) }
-            : new[] { ("SSH", (Func<INdmShell>)(() => new NdmSsh(host, _rci.Username, _rci.Password, sshPort, 20))), ("Telnet", () => new NdmTelnet(host, _rci.Username, _rci.Password, telnetPort, 20)) };
+            ? new (string Name, Func<INdmShell> Factory)[] { ("Telnet", () => new NdmTelnet(host, _rci.Username, _rci.Password, telnetPort, 20)), ("SSH", () => new NdmSsh(host, _rci.Username, _rci.Password, sshPort, 20)) }
+            : new (string Name, Func<INdmShell> Factory)[] { ("SSH", () => new NdmSsh(host, _rci.Username, _rci.Password, sshPort, 20)), ("Telnet", () => new NdmTelnet(host, _rci.Username, _rci.Password, telnetPort, 20)) };
 
         foreach (var candidate in candidates)
         {
@@ -150,9 +150,9 @@ public sealed class AdminPasswordService
             var explicitlyRejected = false;
             try
             {
-                using var shell = candidate.Item2();
+                using var shell = candidate.Factory();
                 shell.Connect();
-                _log.Write("Пароль администратора / CLI", "Интерактивный CLI подключён", candidate.Item1);
+                _log.Write("Пароль администратора / CLI", "Интерактивный CLI подключён", candidate.Name);
                 var userOutput = shell.Run("user " + options.Username);
                 _log.Write("Пароль администратора / CLI", "user " + options.Username, userOutput);
                 if (LooksLikeCliError(userOutput)) throw new InvalidOperationException("Не удалось войти в контекст пользователя: " + userOutput);
@@ -182,32 +182,32 @@ public sealed class AdminPasswordService
                     _log.Write("Пароль администратора / CLI", "exit", exitOutput);
                     // Save gets up to 25000 ms overall and 1200 ms of quiet output, longer than
                     // the default Run call.
-                    var saveOutput = Run(shell, "system configuration save", 25000, 1200);
+                    var saveOutput = shell.Run("system configuration save", quietMs: 1200, maxMs: 25000);
                     _log.Write("Пароль администратора / CLI", "system configuration save", saveOutput);
-                    if (LooksLikeCliError(saveOutput)) errors.Add(candidate.Item1 + ": пароль отправлен, но save ответил: " + saveOutput);
+                    if (LooksLikeCliError(saveOutput)) errors.Add(candidate.Name + ": пароль отправлен, но save ответил: " + saveOutput);
                 }
                 catch (Exception ex)
                 {
                     // The verifier is authoritative: some NDM CLIs drop the management
                     // session immediately after applying the password command.
-                    errors.Add(candidate.Item1 + ": после команды password CLI-сессия завершилась/не сохранила ответ: " + ex.Message);
+                    errors.Add(candidate.Name + ": после команды password CLI-сессия завершилась/не сохранила ответ: " + ex.Message);
                     _log.Write("Пароль администратора / CLI", "Сессия после смены пароля завершилась", ex.Message + ". Перехожу к фактической проверке новой сессией.");
                 }
 
-                _log.Write("Пароль администратора", "Пароль отправлен через полноценный NDM CLI", candidate.Item1 + "; окончательный успех будет подтверждён новой Web/RCI-сессией.");
+                _log.Write("Пароль администратора", "Пароль отправлен через полноценный NDM CLI", candidate.Name + "; окончательный успех будет подтверждён новой Web/RCI-сессией.");
 
                 // A failed verification here falls through to the next transport rather than the
                 // catch block.
-                if (await TryVerifyAndAdoptAsync("NDM CLI " + candidate.Item1, options, errors, cancellationToken)) return true;
+                if (await TryVerifyAndAdoptAsync("NDM CLI " + candidate.Name, options, errors, cancellationToken)) return true;
             }
             catch (Exception ex)
             {
-                var message = candidate.Item1 + ": " + ex.Message;
+                var message = candidate.Name + ": " + ex.Message;
                 errors.Add(message);
                 _log.Write("Пароль администратора / CLI", "Транспорт не выполнил смену пароля", message);
 
                 if (passwordIssued && !explicitlyRejected &&
-                    await TryVerifyAndAdoptAsync("NDM CLI " + candidate.Item1 + " после разрыва", options, errors, cancellationToken))
+                    await TryVerifyAndAdoptAsync("NDM CLI " + candidate.Name + " после разрыва", options, errors, cancellationToken))
                     return true;
             }
         }
@@ -274,20 +274,6 @@ public sealed class AdminPasswordService
         if (emptyAccepted)
             throw new InvalidOperationException("Новый пароль прошёл авторизацию, но отдельная проверка показала, что пустой пароль тоже всё ещё принимается.");
         return hashConfirmed;
-    }
-
-    /// <summary>
-    /// SSH and Telnet shells accept explicit quiet and maximum timings; any other shell uses its
-    /// default Run.
-    /// </summary>
-    private static string Run(INdmShell shell, string command, int maxMs, int quietMs)
-    {
-        return shell switch
-        {
-            NdmSsh ssh => ssh.Run(command, quietMs, maxMs),
-            NdmTelnet telnet => telnet.Run(command, quietMs, maxMs),
-            _ => shell.Run(command)
-        };
     }
 
     /// <summary>
