@@ -11,11 +11,11 @@ public static class AppVersion
     /// </summary>
     public static string FullDisplayVersion => DisplayVersion + " — " + EditionName;
 
-    public const string ProductPageUrl = $"https://vendor.example/installer/";
-    public const string UpdateManifestUrl = $"https://vendor.example/installer/latest.json";
-    public const string TelegramUrl = $"https://t.me/example_channel";
-    public const string BoostyUrl = $"https://boosty.to/example_author";
-    public const string SupportEmail = $"support@vendor.example";
+    public const string ProductPageUrl = "https://vendor.example/installer/";
+    public const string UpdateManifestUrl = "https://vendor.example/installer/latest.json";
+    public const string TelegramUrl = "https://t.me/example_channel";
+    public const string BoostyUrl = "https://boosty.to/example_author";
+    public const string SupportEmail = "support@vendor.example";
 
     /// <summary>
     /// Edition flags are compile-time constants; the edition name and id are expected to describe
