@@ -52,8 +52,8 @@ public sealed class Awg2VpsProvisioningService
         var pskArg = string.IsNullOrWhiteSpace(psk) ? string.Empty : "preshared-key /tmp/kqi-awg2.psk ";
         if (!string.IsNullOrWhiteSpace(psk))
         {
-            var inner = Convert.ToBase64String(Encoding.ASCII.GetBytes(psk + "\n"));
-            ExecOk(ssh, $"printf %s {Sh(inner)} | base64 -d | docker exec -i {Sh(o.VpsContainer)} sh -c 'umask 077; cat > /tmp/kqi-awg2.psk'", "Не удалось подготовить PSK на VPS");
+            var pskB64 = Convert.ToBase64String(Encoding.ASCII.GetBytes(psk + "\n"));
+            ExecOk(ssh, $"printf %s {Sh(pskB64)} | base64 -d | docker exec -i {Sh(o.VpsContainer)} sh -c 'umask 077; cat > /tmp/kqi-awg2.psk'", "Не удалось подготовить PSK на VPS");
         }
         try
         {

@@ -221,12 +221,12 @@ public sealed class AwgManagerService
         for (int attempt = 1; attempt <= maxAttempts; attempt++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            string idle = shell.Run(
+            string status = shell.Run(
                 "if ps 2>/dev/null | grep -E '[ /](opkg|doinstall)([[:space:]]|$)' | grep -v grep >/dev/null 2>&1; " +
                 "then echo KQI_OPKG_BUSY; else echo KQI_OPKG_IDLE; fi",
                 timeoutMilliseconds: 10000,
                 idleMilliseconds: 700);
-            if (idle.Contains("KQI_OPKG_IDLE", StringComparison.Ordinal))
+            if (status.Contains("KQI_OPKG_IDLE", StringComparison.Ordinal))
             {
                 return;
             }

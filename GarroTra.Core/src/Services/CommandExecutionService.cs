@@ -199,7 +199,7 @@ public sealed class CommandExecutionService
         // Web/RCI не справился. Пробуем SSH/Telnet CLI с теми же учётными данными.
         var host = new Uri(_rci.BaseUrl).Host;
         // With an empty password Telnet is tried first and SSH second; otherwise SSH is tried
-        // first. Both use the same credentials and a value of 20 as the last argument.
+        // first. Both use the same credentials and a 20-second timeout.
         var factories = _rci.Password.Length == 0
             ? new (string Name, Func<INdmShell> Factory)[]
             {

@@ -170,8 +170,8 @@ public sealed class OpkgService
 
         if (needsRootSsh)
         {
-            var ssh = shell.RunUntilMarker("[ -x /opt/etc/init.d/S51dropbear ] && /opt/etc/init.d/S51dropbear start >/dev/null 2>&1; echo KQI_DROPBEAR:$?", "KQI_DROPBEAR", 20000);
-            if (!Regex.IsMatch(ssh, @"(?m)^\s*KQI_DROPBEAR:0\s*$"))
+            var dropbearOutput = shell.RunUntilMarker("[ -x /opt/etc/init.d/S51dropbear ] && /opt/etc/init.d/S51dropbear start >/dev/null 2>&1; echo KQI_DROPBEAR:$?", "KQI_DROPBEAR", 20000);
+            if (!Regex.IsMatch(dropbearOutput, @"(?m)^\s*KQI_DROPBEAR:0\s*$"))
             {
                 result.Warning = (result.Warning + " В Entware нет dropbear (/opt/etc/init.d/S51dropbear): вход root по SSH для следующих этапов недоступен.").Trim();
             }

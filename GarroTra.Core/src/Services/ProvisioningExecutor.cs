@@ -309,7 +309,7 @@ public sealed class ProvisioningExecutor
                             step.Result = "Список NTP-серверов и период синхронизации применены.";
                             break;
                         case "pre-opkg-save":
-                            // The second argument to ExecuteAsync is passed as 2 here.
+                            // Up to 2 retries.
                             await _commands.ExecuteAsync("Контрольная точка перед OPKG", new[] { "system configuration save" }, 2, cancellationToken);
                             step.Result = "Текущая конфигурация сохранена перед длительной операцией OPKG/AWG.";
                             break;
@@ -490,9 +490,9 @@ public sealed class ProvisioningExecutor
                                     {
                                         await vpsService.RollbackClientAsync(wgOptions, createdAwgPeer, message => Progress?.Invoke(message), CancellationToken.None);
                                     }
-                                    catch (Exception rollback)
+                                    catch (Exception rollbackFailure)
                                     {
-                                        _log.Write("AWG 2.0", "Ошибка отката VPS peer", _log.Sanitize(rollback.ToString()));
+                                        _log.Write("AWG 2.0", "Ошибка отката VPS peer", _log.Sanitize(rollbackFailure.ToString()));
                                     }
                                     throw;
                                 }
@@ -997,16 +997,16 @@ public sealed class ProvisioningExecutor
         }
 
         var list = new List<string> { _rci.BaseUrl };
-        // Despite its name, this holds a single scheme: lowercased, and "http" when empty.
-        var schemes = string.IsNullOrWhiteSpace(protocol)
+        // Lowercased, and "http" when empty.
+        var scheme = string.IsNullOrWhiteSpace(protocol)
             ? "http"
             : protocol.Trim().ToLowerInvariant();
 
-        AddIpCandidate(list, schemes, state.Lan.IpAddress, effectiveWebPort);
-        AddIpCandidate(list, schemes, plan.InitialState.Lan.IpAddress, effectiveWebPort);
+        AddIpCandidate(list, scheme, state.Lan.IpAddress, effectiveWebPort);
+        AddIpCandidate(list, scheme, plan.InitialState.Lan.IpAddress, effectiveWebPort);
         if (plan.Options.Lan.Enabled)
         {
-            AddIpCandidate(list, schemes, plan.Options.Lan.NewIp, effectiveWebPort);
+            AddIpCandidate(list, scheme, plan.Options.Lan.NewIp, effectiveWebPort);
         }
 
         return list;
@@ -1263,12 +1263,12 @@ public sealed class ProvisioningExecutor
                                                            && x.Acl.Equals(acl, StringComparison.OrdinalIgnoreCase)
                                                            && x.Direction.Equals("in", StringComparison.OrdinalIgnoreCase));
             var orderedManagedSet = FirewallService.HasManagedSetInOrder(state.FirewallRules, acl);
-            var management = state.FirewallRules.Any(x => FirewallService.IsManagedPermit(x, acl));
+            var hasManagedPermit = state.FirewallRules.Any(x => FirewallService.IsManagedPermit(x, acl));
             if (plan.Options.Firewall.RemoveManagedSet)
             {
                 // For removal: no managed permit rules may be left, and a KQI_ ACL must no longer
                 // be bound to the L2TP interface.
-                if (management || acl.StartsWith("KQI_", StringComparison.OrdinalIgnoreCase) && isBoundToL2tp)
+                if (hasManagedPermit || acl.StartsWith("KQI_", StringComparison.OrdinalIgnoreCase) && isBoundToL2tp)
                 {
                     throw new InvalidOperationException("Управляемые правила Firewall или их KQI-привязка остались после удаления.");
                 }

@@ -192,7 +192,7 @@ public sealed class ProvisioningPlanService
             plan.Steps.Add(step);
             if (normalization.WasLimited)
             {
-                plan.Warnings.Add($"Введено {normalization.RequestedUrls.Count} уникальных DoH-серверов, но QuatanoOS поддерживает максимум {8}. " +
+                plan.Warnings.Add($"Введено {normalization.RequestedUrls.Count} уникальных DoH-серверов, но QuatanoOS поддерживает максимум {DnsService.MaxDohServers}. " +
                     $"Будут применены первые {normalization.AppliedUrls.Count}; " +
                     $"пропущены: {string.Join(", ", normalization.IgnoredUrls)}.");
             }

@@ -60,7 +60,7 @@ public sealed class RootPasswordService
     private RootPasswordResult Apply(RootPasswordOptions options, RouterInfo state, Action<string>? progress, CancellationToken cancellationToken)
     {
         Validate(options);
-        var password = RouterShellSession.Quote(options.NewPassword);
+        var quotedPassword = RouterShellSession.Quote(options.NewPassword);
         string output;
         using (var shell = new RouterShellService(_rci, _log).Open(state))
         {
@@ -68,8 +68,8 @@ public sealed class RootPasswordService
             // The output repeats the command with the password, so it is parsed and never logged.
             output = shell.RunUntilMarker(
                 "export PATH=/opt/bin:/opt/sbin:$PATH; " +
-                $"if printf '%s\\n' root:{password} | chpasswd >/dev/null 2>&1; then M=1; " +
-                $"elif printf '%s\\n%s\\n' {password} {password} | passwd root >/dev/null 2>&1; then M=2; else M=0; fi; echo KQI_ROOT_PW:$M",
+                $"if printf '%s\\n' root:{quotedPassword} | chpasswd >/dev/null 2>&1; then M=1; " +
+                $"elif printf '%s\\n%s\\n' {quotedPassword} {quotedPassword} | passwd root >/dev/null 2>&1; then M=2; else M=0; fi; echo KQI_ROOT_PW:$M",
                 "KQI_ROOT_PW", 20000);
         }
 

@@ -205,15 +205,15 @@ public sealed class NdmTelnet : INdmShell
         if (_user.Length > 0 && !login.Contains("(config", StringComparison.OrdinalIgnoreCase))
         {
             SendLine(_user);
-            var password = ReadUntil(new[] { "password:", "assword:", "(config", ">", "#", "login:" }, 10000);
+            var prompt = ReadUntil(new[] { "password:", "assword:", "(config", ">", "#", "login:" }, 10000);
             // If the server asks for the login again instead of the password, the user name is
             // sent one more time.
-            if (ContainsAny(password, "login:", "ogin:") && !ContainsAny(password, "password:", "assword:", "(config"))
+            if (ContainsAny(prompt, "login:", "ogin:") && !ContainsAny(prompt, "password:", "assword:", "(config"))
             {
                 SendLine(_user);
-                password = ReadUntil(new[] { "password:", "assword:", "(config", ">", "#" }, 10000);
+                prompt = ReadUntil(new[] { "password:", "assword:", "(config", ">", "#" }, 10000);
             }
-            if (ContainsAny(password, "password:", "assword:"))
+            if (ContainsAny(prompt, "password:", "assword:"))
             {
                 SendLine(_password);
                 ReadUntil(new[] { "(config", ">", "#", "login:" }, 12000);
@@ -409,10 +409,10 @@ public static class RciAuth
 {
     public static (string Challenge, string Realm) Extract(HttpResponseMessage response, string body)
     {
-        string Header(HttpResponseMessage o, string name)
+        string Header(HttpResponseMessage message, string name)
         {
-            if (o.Headers.TryGetValues(name, out var values)) return values.FirstOrDefault() ?? string.Empty;
-            if (o.Content.Headers.TryGetValues(name, out values)) return values.FirstOrDefault() ?? string.Empty;
+            if (message.Headers.TryGetValues(name, out var values)) return values.FirstOrDefault() ?? string.Empty;
+            if (message.Content.Headers.TryGetValues(name, out values)) return values.FirstOrDefault() ?? string.Empty;
             return string.Empty;
         }
         var challenge = Header(response, "X-NDM-Challenge");
