@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Drawing.Text;
-using System.Runtime.InteropServices;
 using System.Text;
 using GarroTra.Core;
 using GarroTra.Core.Logging;

@@ -1,8 +1,4 @@
-using System.ComponentModel;
-using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
-using GarroTra.Core.Transport;
-using System.Drawing;
 
 namespace GarroTra.WinForms;
 

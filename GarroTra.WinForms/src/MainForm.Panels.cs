@@ -1,6 +1,3 @@
-using System.Drawing;
-using System.Windows.Forms;
-
 namespace GarroTra.WinForms;
 
 public sealed partial class MainForm

@@ -1,5 +1,3 @@
-using System.ComponentModel;
-using System.Security.Cryptography;
 using GarroTra.Core;
 using GarroTra.Core.Models;
 using GarroTra.Core.Services;

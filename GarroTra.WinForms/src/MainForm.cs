@@ -1,9 +1,5 @@
-using System.Runtime.CompilerServices;
-using System.Threading;
 using GarroTra.Core;
-using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
-using GarroTra.Core.Security;
 using GarroTra.Core.Services;
 using GarroTra.Core.Transport;
 

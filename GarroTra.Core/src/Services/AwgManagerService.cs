@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using System.Text.RegularExpressions;
 using GarroTra.Core.Logging;
 using GarroTra.Core.Models;

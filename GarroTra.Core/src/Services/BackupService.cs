@@ -1,4 +1,3 @@
-using System.Text.Json;
 using GarroTra.Core.Models;
 
 namespace GarroTra.Core.Services;

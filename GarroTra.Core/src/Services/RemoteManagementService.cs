@@ -1,5 +1,4 @@
 using GarroTra.Core.Commands;
-using GarroTra.Core.Logging;
 using GarroTra.Core.Models;
 using GarroTra.Core.Transport;
 
