@@ -158,8 +158,8 @@ public sealed partial class MainForm : Form
     /// </summary>
     private void MainForm_FormClosed(object? sender, FormClosedEventArgs e) { _cts?.Cancel(); _updateLifetime.Cancel(); _saveDebounce.Dispose(); _log.Dispose(); _logForm.Dispose(); _rci.Dispose(); }
     /// <summary>
-    /// Marshalled to the UI thread for the same reason; the status text may be set from background
-    /// work.
+    /// Marshalled to the UI thread like the step callback below; the status text may be set from
+    /// background work.
     /// </summary>
     private void Executor_Progress(string message) => BeginInvoke(() => _status.Text = message);
     /// <summary>
